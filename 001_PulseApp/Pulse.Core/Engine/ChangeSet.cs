@@ -27,6 +27,7 @@ public sealed class ChangeSet
     public DateTimeOffset AppliedAt { get; init; }
 
     /// <summary>Null while the change is held.</summary>
+    [JsonInclude]
     public DateTimeOffset? RevertedAt { get; internal set; }
 
     [JsonIgnore]

@@ -11,7 +11,7 @@ namespace Pulse.Core.Engine;
 public sealed class OptimizationEngine
 {
     /// <summary>One change at a time, whichever page asks.</summary>
-    private readonly object _work = new();
+    internal readonly object Work = new();
 
     public OptimizationEngine(ISystem system, ChangeJournal journal)
     {
@@ -59,7 +59,7 @@ public sealed class OptimizationEngine
     /// <summary>Turns tweaks on, one journaled "tweak" set each, after a restore point when asked and there is work.</summary>
     public BatchResult Apply(IEnumerable<string> ids, License license, bool createRestorePoint)
     {
-        lock (_work)
+        lock (Work)
         {
             List<(string Id, Tweak? Tweak, OperationResult? Early)> plan = [.. ids.Select(id => (id, Find(id), Early(id, license)))];
             RestorePointResult? point = createRestorePoint && plan.Any(p => p.Early is null)
@@ -98,7 +98,7 @@ public sealed class OptimizationEngine
     /// </summary>
     public BatchResult Revert(IEnumerable<string> ids)
     {
-        lock (_work)
+        lock (Work)
         {
             List<OperationResult> results = [];
             foreach (string id in ids)
@@ -143,7 +143,7 @@ public sealed class OptimizationEngine
     /// <summary>Undoes a set's steps newest first and marks it reverted; on a failure it stays active.</summary>
     public OperationResult RevertChangeSet(string id)
     {
-        lock (_work)
+        lock (Work)
         {
             ChangeSet? set = Journal.All.FirstOrDefault(s => s.Id == id);
             if (set is null) return OperationResult.Fail(id, L.T("The change log has no such change."));
@@ -158,7 +158,7 @@ public sealed class OptimizationEngine
     /// <summary>Every active set, newest first.</summary>
     public BatchResult RevertAll()
     {
-        lock (_work)
+        lock (Work)
             return new BatchResult([.. Journal.All.Where(s => s.IsActive).Reverse().Select(s => RevertChangeSet(s.Id))]);
     }
 
@@ -169,7 +169,7 @@ public sealed class OptimizationEngine
     /// </summary>
     public OperationResult RunJournaled(string kind, string refId, string title, Action<ChangeRecorder> action)
     {
-        lock (_work)
+        lock (Work)
         {
             List<UndoStep> steps = [];
             var set = new ChangeSet { Kind = kind, RefId = refId, Title = title, AppliedAt = DateTimeOffset.Now, Steps = steps };
