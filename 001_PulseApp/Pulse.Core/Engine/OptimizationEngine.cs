@@ -45,8 +45,9 @@ public sealed class OptimizationEngine
                 return on == tweak.Steps.Count
                     ? new TweakStatus(tweak, TweakState.Applied, canTurnOff, null)
                     : new TweakStatus(tweak, TweakState.Partial, canTurnOff, L.T("Something changed part of it back since Pulse set it."));
+            // A protection that is partly switched off is off: a repair counts as on only when whole.
             return on == tweak.Steps.Count ? new TweakStatus(tweak, TweakState.Active, canTurnOff, null)
-                : on == 0 ? new TweakStatus(tweak, TweakState.Inactive, canTurnOff, null)
+                : on == 0 || tweak.IsRepair ? new TweakStatus(tweak, TweakState.Inactive, canTurnOff, null)
                 : new TweakStatus(tweak, TweakState.Partial, canTurnOff, L.T("Part of it is set already."));
         }
         catch (Exception ex)

@@ -41,12 +41,17 @@ public abstract class TweakStep
         (hive == RegHive.CurrentUser ? "HKEY_CURRENT_USER\\" : "HKEY_LOCAL_MACHINE\\") + key;
 }
 
-/// <summary>A registry value. In the data "on" and "off" are the value's text or a number, null for no value; no "off": the default is unknown.</summary>
-public sealed class ValueStep : TweakStep
+/// <summary>A step on one registry value.</summary>
+public abstract class RegistryStep : TweakStep
 {
     public RegHive Hive { get; init; }
     public string Key { get; init; } = "";
     public string Name { get; init; } = "";
+}
+
+/// <summary>A registry value. In the data "on" and "off" are the value's text or a number, null for no value; no "off": the default is unknown.</summary>
+public sealed class ValueStep : RegistryStep
+{
     public RegKind Kind { get; init; }
     public JsonElement On { get; init; }
     public JsonElement Off { get; init; }
@@ -70,11 +75,8 @@ public sealed class ValueStep : TweakStep
 }
 
 /// <summary>The bits under Mask of byte Byte of a binary value.</summary>
-public sealed class BitsStep : TweakStep
+public sealed class BitsStep : RegistryStep
 {
-    public RegHive Hive { get; init; }
-    public string Key { get; init; } = "";
-    public string Name { get; init; } = "";
     public int Byte { get; init; }
     public int Mask { get; init; }
     public int On { get; init; }
