@@ -4,6 +4,8 @@ using Pulse.Stubs;
 
 namespace Pulse.Core.Tests;
 
+// Names come through L, so these do not run while another test switches the language.
+[Collection("language")]
 public sealed class EngineTests : IDisposable
 {
     private const string Desktop = @"Control Panel\Desktop";
