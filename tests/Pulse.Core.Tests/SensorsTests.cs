@@ -107,7 +107,7 @@ internal static class TestMachine
         system.AddWmi(Cim, "Win32_OperatingSystem", new() { ["Caption"] = "Microsoft Windows 11 Pro", ["SystemDrive"] = "C:" });
         system.AddWmi(Cim, "Win32_Processor", new() { ["Name"] = "Intel(R) Core(TM) i7-1260P" });
         system.AddWmi(Cim, "Win32_VideoController", new() { ["Name"] = "Intel(R) Iris(R) Xe Graphics", ["AdapterCompatibility"] = "Intel Corporation", ["PNPDeviceID"] = @"PCI\VEN_8086&DEV_46A6", ["DriverVersion"] = "30.0.100.9684", ["DriverDate"] = "20210304000000.000000-000", ["CurrentHorizontalResolution"] = 1920u });
-        system.AddWmi(Cim, "Win32_VideoController", new() { ["Name"] = "NVIDIA GeForce RTX 3050 Laptop GPU", ["AdapterCompatibility"] = "NVIDIA", ["PNPDeviceID"] = @"PCI\VEN_10DE&DEV_25A2", ["DriverVersion"] = "31.0.15.5222", ["DriverDate"] = "20240301000000.000000-000" });
+        system.AddWmi(Cim, "Win32_VideoController", new() { ["Name"] = "NVIDIA GeForce RTX 3050 Laptop GPU", ["AdapterCompatibility"] = "NVIDIA", ["PNPDeviceID"] = @"PCI\VEN_10DE&DEV_25A2", ["DriverVersion"] = "31.0.15.5222", ["DriverDate"] = DateTime.Now.AddDays(-30).ToString("yyyyMMdd") + "000000.000000-000" });
         system.AddWmi(Cim, "Win32_VideoController", new() { ["Name"] = "Virtual Display Adapter", ["PNPDeviceID"] = @"ROOT\DISPLAY\0000" });
         system.AddWmi(Cim, "Win32_PhysicalMemory", new() { ["Capacity"] = 8UL << 30, ["Speed"] = 3200u, ["ConfiguredClockSpeed"] = 3200u, ["DeviceLocator"] = "DIMM A" });
         system.AddWmi(Cim, "Win32_PhysicalMemory", new() { ["Capacity"] = 8UL << 30, ["Speed"] = 3200u, ["ConfiguredClockSpeed"] = 3200u, ["DeviceLocator"] = "DIMM B" });
