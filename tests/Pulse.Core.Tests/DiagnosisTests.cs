@@ -21,6 +21,7 @@ public class DiagnosisTests
     {
         MemorySystem system = TestMachine.Laptop();
         system.Registry.Set(RegHive.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows\System", "EnableSmartScreen", RegValue.FromDword(0));
+        system.Registry.Set(RegHive.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled", RegValue.FromDword(0));
         system.Screens.Add(new MemoryDisplay(Display, 60, 60, 120, 144));
         var (scan, engine, dir) = Scanner(system);
 

@@ -161,6 +161,7 @@ public sealed class EngineTests : IDisposable
     {
         var finder = new ChangedBackFinder(_engine);
         const string bar = @"Software\Microsoft\GameBar";
+        _pc.Registry.Set(RegHive.CurrentUser, bar, "AutoGameModeEnabled", RegValue.FromDword(0));
         _engine.Apply(["gpu.gamemode"], Free, false);
         _engine.RunJournaled("startup", "steam", "Startup off: Steam", rec =>
             rec.SetValue(RegHive.CurrentUser, "Run", "Steam", RegValue.FromBinary([3])));
@@ -180,7 +181,7 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(RegValue.FromDword(1), Reg(bar, "AutoGameModeEnabled"));
         Assert.Empty(finder.Find(Free, []));
         Assert.Equal(0, _engine.RevertAll().Failed);
-        Assert.Null(Reg(bar, "AutoGameModeEnabled"));
+        Assert.Equal(RegValue.FromDword(0), Reg(bar, "AutoGameModeEnabled"));
     }
 
     [Fact]

@@ -56,6 +56,9 @@ public sealed class ValueStep : RegistryStep
     public JsonElement On { get; init; }
     public JsonElement Off { get; init; }
 
+    /// <summary>Windows treats a missing value as on (Game Mode, for one).</summary>
+    public bool AbsentIsOn { get; init; }
+
     private RegValue? Value(JsonElement e) => e.ValueKind switch
     {
         JsonValueKind.Null => null,
@@ -63,7 +66,8 @@ public sealed class ValueStep : RegistryStep
         _ => new RegValue(Kind, e.GetRawText()),
     };
 
-    internal override bool IsOn(ISystem system) => system.Registry.Get(Hive, Key, Name) == Value(On);
+    internal override bool IsOn(ISystem system) =>
+        system.Registry.Get(Hive, Key, Name) is var now && (now == Value(On) || now is null && AbsentIsOn);
     internal override bool HasDefault => Off.ValueKind != JsonValueKind.Undefined;
     internal override void Apply(ChangeRecorder rec) => rec.SetValue(Hive, Key, Name, Value(On));
     internal override void SetDefault(ChangeRecorder rec) => rec.SetValue(Hive, Key, Name, Value(Off));
