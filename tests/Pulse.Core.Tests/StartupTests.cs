@@ -1,3 +1,4 @@
+using Pulse.Core.Engine;
 using Pulse.Core.Platform;
 using Pulse.Core.Startup;
 using Pulse.Stubs;
@@ -44,5 +45,29 @@ public sealed class StartupTests : IDisposable
             entries.Select(e => (e.Name, e.Enabled, e.Source)));
         Assert.Equal(@"C:\Chat\chat.exe --tray", entries[1].Command);
         Assert.Equal(entries.Select(e => e.Id), new StartupService(_system).List().OrderBy(e => e.Name).Select(e => e.Id));
+    }
+
+    [Fact]
+    public void OffThenOnPutsTheExactValueBackAndLeavesNoActiveSet()
+    {
+        var startup = new StartupService(_system);
+        var engine = new OptimizationEngine(_system, new ChangeJournal(Path.Combine(_root, "journal.json")));
+
+        foreach (string name in new[] { "Audio", "Updater" })
+        {
+            StartupEntry entry = startup.List().Single(e => e.Name == name);
+            string key = Approved + (entry.Source == StartupSource.MachineRunKey ? "Run" : "Run32");
+            RegValue? before = _system.Registry.Get(RegHive.LocalMachine, key, name);
+
+            Assert.True(engine.RunJournaled("startup", entry.Id, "Startup off: " + name,
+                rec => startup.SetEnabled(entry, false, rec)).Success);
+            Assert.False(startup.List().Single(e => e.Name == name).Enabled);
+            Assert.Equal(before, engine.Journal.ActiveFor("startup", entry.Id)!.Steps.OfType<RegistryUndo>().First().Previous);
+
+            Assert.True(engine.RevertChangeSet(engine.Journal.ActiveFor("startup", entry.Id)!.Id).Success);
+            Assert.Equal(before, _system.Registry.Get(RegHive.LocalMachine, key, name));
+            Assert.True(startup.List().Single(e => e.Name == name).Enabled);
+            Assert.Null(engine.Journal.ActiveFor("startup", entry.Id));
+        }
     }
 }

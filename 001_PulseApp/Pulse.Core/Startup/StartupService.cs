@@ -3,6 +3,7 @@
  * an entry the way Task Manager does: by its StartupApproved value, never by touching the entry
  * itself. That value is Binary; an even first byte means on, an odd one off, and no value means on.
  */
+using Pulse.Core.Engine;
 using Pulse.Core.Platform;
 
 namespace Pulse.Core.Startup;
@@ -38,6 +39,20 @@ public sealed class StartupService(ISystem system)
             }
         }
         return entries;
+    }
+
+    /// <summary>
+    /// Switches the entry by its StartupApproved value, written through the recorder as the set's
+    /// first step so that reverting the set puts the earlier bytes back exactly.
+    /// </summary>
+    public void SetEnabled(StartupEntry entry, bool enabled, ChangeRecorder recorder)
+    {
+        Place place = Places.Single(p => p.Source == entry.Source);
+        // As Windows writes it: 12 bytes, 02 on or 03 off, and when off the moment it was turned off.
+        byte[] bytes = new byte[12];
+        bytes[0] = enabled ? (byte)0x02 : (byte)0x03;
+        if (!enabled) BitConverter.TryWriteBytes(bytes.AsSpan(4), DateTime.UtcNow.ToFileTimeUtc());
+        recorder.SetValue(place.Hive, place.ApprovedKey, entry.Id[(entry.Id.IndexOf(':') + 1)..], RegValue.FromBinary(bytes));
     }
 
     /// <summary>Each entry in one place: the name its StartupApproved value goes by, the name shown, the command.</summary>
