@@ -1,21 +1,14 @@
 using Pulse.Core.Cleanup;
-using Pulse.Stubs;
 
 namespace Pulse.Core.Tests;
 
-public sealed class CleanupTests : IDisposable
+public sealed class CleanupTests : OnTempFolder
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("pulse-cleanup-").FullName;
-    private readonly MemorySystem _system = new();
     private readonly DateTime _now = DateTime.UtcNow;
-
-    public void Dispose() => Directory.Delete(_root, true);
 
     private string Put(string relative, int bytes, double daysOld)
     {
-        string path = Path.Combine(_root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, new byte[bytes]);
+        string path = Put(relative, bytes);
         File.SetLastWriteTimeUtc(path, _now.AddDays(-daysOld));
         return path;
     }
@@ -25,12 +18,12 @@ public sealed class CleanupTests : IDisposable
     [Fact]
     public void ACleanRemovesWhatTheScanCountedAndSkipsAFileInUse()
     {
-        _system.CleanupFolderMap["usertemp"] = [Path.Combine(_root, "temp"), Path.Combine(_root, "missing")];
+        Machine.CleanupFolderMap["usertemp"] = [Path.Combine(Root, "temp"), Path.Combine(Root, "missing")];
         Put("temp/a.tmp", 100, 2);
         Put("temp/sub/b.log", 250, 3);
         string busy = Put("temp/busy.tmp", 40, 2);
         string fresh = Put("temp/fresh.tmp", 7, 0.1);
-        var cleanup = new CleanupService(_system);
+        var cleanup = new CleanupService(Machine);
 
         Assert.Equal(new CleanupScan(390, 3), cleanup.Scan(Target("usertemp"), _now));
         CleanupResult result;
@@ -45,24 +38,24 @@ public sealed class CleanupTests : IDisposable
     [Fact]
     public void ThumbnailsTakeOnlyThumbnailCacheFilesOfAnyAge()
     {
-        _system.CleanupFolderMap["thumbcache"] = [Path.Combine(_root, "explorer")];
+        Machine.CleanupFolderMap["thumbcache"] = [Path.Combine(Root, "explorer")];
         Put("explorer/thumbcache_256.db", 30, 0);
         Put("explorer/iconcache_256.db", 20, 5);
-        var cleanup = new CleanupService(_system);
+        var cleanup = new CleanupService(Machine);
 
         Assert.Equal(new CleanupResult(30, 1, 0), cleanup.Clean(Target("thumbcache"), _now));
-        Assert.True(File.Exists(Path.Combine(_root, "explorer/iconcache_256.db")));
+        Assert.True(File.Exists(Path.Combine(Root, "explorer/iconcache_256.db")));
     }
 
     [Fact]
     public void TheRecycleBinCountsItemsAndIsEmptied()
     {
-        _system.RecycledItems.AddRange([("report.docx", 10), ("photos", 500)]);
-        var cleanup = new CleanupService(_system);
+        Machine.RecycledItems.AddRange([("report.docx", 10), ("photos", 500)]);
+        var cleanup = new CleanupService(Machine);
         CleanupTarget bin = CleanupTarget.All.Single(t => t.IsRecycleBin);
 
         Assert.Equal(new CleanupScan(510, 2), cleanup.Scan(bin, _now));
         Assert.Equal(new CleanupResult(510, 2, 0), cleanup.Clean(bin, _now));
-        Assert.Empty(_system.RecycledItems);
+        Assert.Empty(Machine.RecycledItems);
     }
 }
