@@ -48,7 +48,7 @@ public sealed class ChangeLogTrace : FrameworkElement
 
     // How far this row is held, 0 at rest, 1 held. Private and animated: it follows IsActive, and the
     // drawing fades between the two states by it.
-    static readonly DependencyProperty LevelProperty = Register(nameof(Level), 0.0);
+    static readonly DependencyProperty LevelProperty = Register("Level", 0.0);
 
     static DependencyProperty Register<T>(string name, T fallback, PropertyChangedCallback? changed = null) =>
         DependencyProperty.Register(name, typeof(T), typeof(ChangeLogTrace),

@@ -407,7 +407,7 @@ public sealed class CleanupViewModel : PageViewModel
         var selected = Items.Where(i => i.IsSelected && i.Files > 0).ToList();
         var (question, body) = CleanQuestion(selected);
 
-        if (!Dialogs.Confirm(question, body, L.T("Clean"), isDestructive: true))
+        if (!Dialogs.Confirm(question, body, L.T("Clean"), destructive: true))
             return;
 
         _ = RunBusy(L.T("Cleaning"), async () =>

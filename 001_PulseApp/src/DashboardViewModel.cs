@@ -543,7 +543,7 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
 
         // Only preset tweaks that are fully off count. Any other state is treated as nothing to
         // do.
-        int missing = optimize.Tweaks.Count(t => gaming.Contains(t.Tweak.Id) && t.State == TweakState.Off);
+        int missing = optimize.Tweaks.Count(t => gaming.Contains(t.Tweak.Id) && t.State == TweakState.Inactive);
         if (optimize.Tweaks.Count == 0)
         {
             _gaming.Show("busy", L.T("Looking at game settings"), L.T("Reading which ones are already on."));
@@ -712,7 +712,7 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
             items.Count == 1 ? L.T("Set it again?") : L.F($"Set {items.Count} settings again?"),
             string.Join("\n", items.Select(i => "• " + i.Name))
                 + "\n\n" + L.T("Windows, a driver, another program or you changed this after Pulse had set it."),
-            okText: L.T("Set again"),
+            confirmLabel: L.T("Set again"),
             destructive: false);
         if (!confirmed)
         {
@@ -743,8 +743,8 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
                 Dialogs.Info(items.Count == 1 ? L.T("Set again") : L.F($"{items.Count} settings set again"),
                     string.Join(" ", new[]
                     {
-                        results.Any(r => r.Result.TakesEffect == TakesEffect.Restart) ? L.T("Some take effect after a restart.")
-                            : results.Any(r => r.Result.TakesEffect == TakesEffect.Signout) ? L.T("Some take effect after you sign out.") : "",
+                        results.Any(r => r.Result.TakesEffect == TakesEffect.AfterRestart) ? L.T("Some take effect after a restart.")
+                            : results.Any(r => r.Result.TakesEffect == TakesEffect.AfterSignOut) ? L.T("Some take effect after you sign out.") : "",
                         restore is { Created: false } ? restore.Message : "",
                     }.Where(s => s.Length > 0)));
             }

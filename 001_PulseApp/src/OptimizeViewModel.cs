@@ -426,15 +426,15 @@ public sealed class OptimizeViewModel : PageViewModel
                     status.Tweak,
                     i,
                     locked: status.Tweak.IsPro && !license.IsPro,
-                    isLaptop: Host.Device.IsLaptop,
-                    onChecked: UpdatePending,
+                    laptop: Host.Device.IsLaptop,
+                    changed: UpdatePending,
                     describe: Describe);
                 item.CanTurnOff = status.CanTurnOff;
                 item.State = status.State;
                 item.Note = status.Note;
 
                 // A partly applied tweak counts as checked, so its switch shows as on.
-                item.SetCheckedSilently(status.State is TweakState.Enabled or TweakState.Partial);
+                item.SetCheckedSilently(status.State is TweakState.Applied or TweakState.Active or TweakState.Partial);
 
                 TweakGroupViewModel group = GroupOf(item);
                 if (!ReferenceEquals(item.Group, group))
@@ -479,7 +479,7 @@ public sealed class OptimizeViewModel : PageViewModel
                     && p.First.Preset.TweakIds.SequenceEqual(p.Second.TweakIds)))
         {
             Presets.Clear();
-            foreach (Preset p in all) Presets.Add(new PresetItem(p, locked: p.IsPro && !license.IsPro, onPick: Pick));
+            foreach (Preset p in all) Presets.Add(new PresetItem(p, locked: p.IsPro && !license.IsPro, pick: Pick));
         }
 
         foreach (PresetItem p in Presets)
@@ -526,7 +526,7 @@ public sealed class OptimizeViewModel : PageViewModel
     }
 
     /// <summary>Tweaks that stay on whatever preset is picked.</summary>
-    private static bool Stays(TweakItemViewModel t) => t.State == TweakState.Enabled || (t.IsLocked && t.IsOn);
+    private static bool Stays(TweakItemViewModel t) => t.State == TweakState.Active || (t.IsLocked && t.IsOn);
 
     /// <summary>Whether a preset wants this tweak switched on.</summary>
     private static bool IsWanted(TweakItemViewModel t, HashSet<string> preset) =>
@@ -588,7 +588,7 @@ public sealed class OptimizeViewModel : PageViewModel
 
         // Only high-risk tweaks being turned on are called out as advanced.
         List<string> risky = [.. toApply
-            .Where(t => t.Risk == Risk.High)
+            .Where(t => t.Risk == Risk.Advanced)
             .Select(t => "• " + L.T(t.Name))];
 
         int total = toApply.Count + toRevert.Count;
@@ -639,8 +639,8 @@ public sealed class OptimizeViewModel : PageViewModel
             {
                 // A restart note wins over a sign-out note when results need both.
                 string followUp =
-                    all.Any(r => r.TakesEffect == TakesEffect.Restart) ? L.T("Some take effect after a restart.")
-                    : all.Any(r => r.TakesEffect == TakesEffect.SignOut) ? L.T("Some take effect after you sign out.")
+                    all.Any(r => r.TakesEffect == TakesEffect.AfterRestart) ? L.T("Some take effect after a restart.")
+                    : all.Any(r => r.TakesEffect == TakesEffect.AfterSignOut) ? L.T("Some take effect after you sign out.")
                     : "";
                 Dialogs.Info(applied_ == 1 ? L.T("Applied 1 change") : L.F($"Applied {applied_} changes"), followUp);
             }

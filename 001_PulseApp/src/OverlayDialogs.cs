@@ -70,6 +70,14 @@ public sealed class OverlayDialogs : ObservableObject, IDialogs
     /// <summary>A toast that dismisses itself after a while; at most three are shown.</summary>
     public void Info(string title, string message)
     {
+        // Like Show, a worker's call is handed to the UI thread, where the bound list and the timers live.
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher != null && !dispatcher.CheckAccess())
+        {
+            dispatcher.BeginInvoke(() => Info(title, message));
+            return;
+        }
+
         var toast = new ToastViewModel(title, message, Dismiss);
         // Extra toasts are removed from the oldest end without a leave animation; their later
         // Dismiss then finds nothing to remove.

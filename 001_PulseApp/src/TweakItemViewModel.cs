@@ -422,11 +422,11 @@ public sealed class TweakItemViewModel : ObservableObject
         NotifyPending();
     }
 
-    /// <summary>Will be applied when Preview changes runs: switched on but currently off.</summary>
-    public bool WillApply => IsChecked && State == TweakState.Inactive;
+    /// <summary>Will be applied when Preview changes runs: switched on but currently off, or only partly on.</summary>
+    public bool WillApply => IsChecked && State is TweakState.Inactive or TweakState.Partial;
 
-    /// <summary>Will be reverted when Preview changes runs: was on and switched off.</summary>
-    public bool WillRevert => !IsChecked && IsOn;
+    /// <summary>Will be reverted when Preview changes runs: was on, or partly on, and switched off.</summary>
+    public bool WillRevert => !IsChecked && (IsOn || State == TweakState.Partial);
 
     /// <summary>Whether the toggle is queued either way, and should be highlighted.</summary>
     public bool IsPending => WillApply || WillRevert;

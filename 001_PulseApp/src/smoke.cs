@@ -213,10 +213,10 @@ public sealed class Smoke
         Step(() => _main.Selected = diagnosis);
         WaitIdle(diagnosis);
 
-        Dialog(() => _main.Overlay.Open(new ShareDialog(new ShareFacts(diagnosis.Passed.Count, diagnosis.Tally, 3, 12))), "Demo share");
+        Dialog(() => _main.Overlay.Open(new ShareDialog(new ShareFacts(diagnosis.Passed.Count, diagnosis.Tally, 3, 12), signedIn: false)), "Demo share");
         Dialog(() =>
         {
-            var share = new ShareDialog(new ShareFacts(diagnosis.Passed.Count, diagnosis.Tally, 3, 12), remote: true);
+            var share = new ShareDialog(new ShareFacts(diagnosis.Passed.Count, diagnosis.Tally, 3, 12), signedIn: true);
             // The share dialog gets a ready, completed task, so the link state draws without
             // waiting on anything.
             share.Find(() => Task.FromResult(new Pulse.Core.Accounts.Invitation("https://invite.example/i/k7m2p9xa", 0)));
