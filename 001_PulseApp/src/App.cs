@@ -20,7 +20,14 @@ public sealed class App : Application
     /// <summary>How long a restart waits for the copy it replaces to close.</summary>
     private static readonly TimeSpan ClosingWait = TimeSpan.FromSeconds(30);
 
-    private static readonly string[] Dictionaries = ["src/Icons.xaml", "src/Resources.xaml"];
+    /// <summary>The application's resources, then one dictionary of DataTemplates per page.</summary>
+    private static readonly string[] Dictionaries =
+    [
+        "src/Icons.xaml", "src/Resources.xaml",
+        "src/Views/DashboardView.xaml", "src/Views/DiagnosisView.xaml", "src/Views/OptimizeView.xaml",
+        "src/Views/GamesView.xaml", "src/Views/ConnectionView.xaml", "src/Views/StartupView.xaml",
+        "src/Views/CleanupView.xaml", "src/Views/ChangeLogView.xaml", "src/Views/SettingsView.xaml",
+    ];
 
     private readonly SmokeOptions? _smoke;
     private readonly CancellationTokenSource _closing = new();
