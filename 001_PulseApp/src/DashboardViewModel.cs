@@ -12,6 +12,7 @@ using System.ComponentModel;
 using System.Windows.Threading;
 using Pulse.Core;
 using Pulse.Core.Engine;
+using License = Pulse.Core.Engine.License;
 using Pulse.Core.Hardware;
 using Pulse.Core.Monitoring;
 using Pulse.Core.Platform;

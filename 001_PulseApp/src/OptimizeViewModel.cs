@@ -14,6 +14,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Pulse.Core;
 using Pulse.Core.Engine;
+using License = Pulse.Core.Engine.License;
 using Pulse.Core.Settings;
 
 namespace Pulse.App;
