@@ -1,0 +1,63 @@
+/*
+ * Everything the app's pages reach Pulse.Core through: the settings, the engine and its journal,
+ * the account and the licence it confirms, and each page's service, all over one platform object
+ * (WindowsSystem when the app starts; the in-memory stand-in in tests).
+ */
+using Pulse.Core.Accounts;
+using Pulse.Core.Cleanup;
+using Pulse.Core.Diagnostics;
+using Pulse.Core.Engine;
+using Pulse.Core.Hardware;
+using Pulse.Core.Platform;
+using Pulse.Core.Settings;
+using Pulse.Core.Startup;
+
+namespace Pulse.Core;
+
+public sealed class PulseHost
+{
+    private readonly ISystem _system;
+
+    /// <summary>Pulse on <paramref name="system"/>, signed in to <paramref name="server"/> (PulseServer.Current when null).</summary>
+    public PulseHost(ISystem system, Uri? server = null)
+    {
+        _system = system;
+        Settings = PulseSettings.Load();
+        Engine = new OptimizationEngine(system, new ChangeJournal(PulsePaths.JournalFile));
+        Account = new AccountSession(server ?? PulseServer.Current);
+        // The licence is the plan the account server confirmed, and nothing else.
+        License = new License(() => Account.IsPro);
+        ChangedBack = new ChangedBackFinder(Engine);
+        Startup = new StartupService(system);
+        Cleanup = new CleanupService(system);
+        Device = DeviceInfo.Read(system);
+        var run = new RunRecord(typeof(PulseHost).Assembly.GetName().Version?.ToString(3) ?? "", RunRecord.WindowsBuild(system));
+        (PulseUpdated, WindowsUpdated) = (run.PulseUpdated, run.WindowsUpdated);
+        // Nothing else confirms a stored plan: until the server answers, the account is Free.
+        _ = Account.Refresh();
+    }
+
+    public PulseSettings Settings { get; }
+    public OptimizationEngine Engine { get; }
+    public AccountSession Account { get; }
+    public License License { get; }
+    public ChangedBackFinder ChangedBack { get; }
+    public StartupService Startup { get; }
+    public CleanupService Cleanup { get; }
+    public IEnumerable<CleanupTarget> CleanupTargets => CleanupTarget.All;
+    public IReadOnlyList<Tweak> Optimizations => Engine.Catalog;
+    public IReadOnlyList<Preset> Presets => Engine.Presets;
+    public DeviceInfo Device { get; }
+
+    /// <summary>The first run after Pulse was updated.</summary>
+    public bool PulseUpdated { get; }
+
+    /// <summary>The Windows build changed since the last run.</summary>
+    public bool WindowsUpdated { get; }
+
+    public void SaveSettings() => Settings.Save();
+
+    /// <summary>Reads the PC and runs every diagnosis check; read only, and throws when a reading fails.</summary>
+    public (HardwareSnapshot Hardware, IReadOnlyList<DiagnosticIssue> Issues) Diagnose() =>
+        new Diagnostician(_system, Engine, () => Startup.List().Count(e => e.Enabled)).Run();
+}
