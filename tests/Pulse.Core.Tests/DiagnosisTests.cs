@@ -41,7 +41,24 @@ public class DiagnosisTests
         var after = scan.Run().Issues;
         Assert.Equal(["repairs", "display.hz." + Display, "gamemode.off"], after.Where(i => i.Id is "repairs" or "gamemode.off" || i.Id.StartsWith("display.")).Select(i => i.Id));
         Assert.All(after.Where(i => !i.Id.StartsWith("gpu.")), i => Assert.Equal(Severity.Pass, i.Severity));
+
+        // Revert at the keep prompt: the set the page finds by its device puts the earlier rate back.
+        Assert.True(engine.RevertChangeSet(engine.Journal.ActiveFor("display", display.DisplayDevice!)!.Id).Success);
+        Assert.Equal((Severity.Problem, 60), (scan.Run().Issues.Single(i => i.Id == display.Id).Severity, system.Screens[0].CurrentHz));
         Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void TheHostsScanCountsOnlyTheStartupAppsThatAreOn()
+    {
+        MemorySystem system = TestMachine.Laptop();
+        foreach (string app in new[] { "A", "B", "C", "D", "E" })
+            system.Registry.Set(RegHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run", app, RegValue.FromText(app + ".exe"));
+        system.Registry.Set(RegHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "E", RegValue.FromBinary([0x03, 0, 0, 0]));
+        using var server = new AccountServer();
+
+        // Five listed, one of them switched off: four is not too many.
+        Assert.Contains(new PulseHost(system, server.Address).Diagnose().Issues, i => i.Id == "startup");
     }
 
     [Fact]
