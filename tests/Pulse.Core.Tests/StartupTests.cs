@@ -40,7 +40,7 @@ public sealed class StartupTests : OnTempFolder
     }
 
     [Fact]
-    public void OffThenOnPutsTheExactValueBackAndLeavesNoActiveSet()
+    public void OffThenOnPutsTheExactValueBackAndOnRecordsWhatWindowsHad()
     {
         var startup = new StartupService(Machine);
         var engine = new OptimizationEngine(Machine, new ChangeJournal(Path.Combine(Root, "journal.json")));
@@ -61,5 +61,11 @@ public sealed class StartupTests : OnTempFolder
             Assert.True(startup.List().Single(e => e.Name == name).Enabled);
             Assert.Null(engine.Journal.ActiveFor("startup", entry.Id));
         }
+
+        // Turning on a folder entry Windows had off: its value goes by the file's name, and the record keeps the off bytes.
+        StartupEntry notes = startup.List().Single(e => e.Name == "Notes");
+        Assert.True(engine.RunJournaled("startup", notes.Id, "Startup on: Notes", rec => startup.SetEnabled(notes, true, rec)).Success);
+        Assert.True(startup.List().Single(e => e.Name == "Notes").Enabled);
+        Assert.Equal(RegValue.FromBinary(Off), engine.Journal.ActiveFor("startup", notes.Id)!.Steps.OfType<RegistryUndo>().First().Previous);
     }
 }
