@@ -198,4 +198,22 @@ public sealed class EngineTests : IDisposable
         Assert.False(_pc.Registry.KeyExists(RegHive.LocalMachine, @"Software\Pulse Test"));
         Assert.All(sets, s => Assert.False(s.IsActive));
     }
+
+    [Fact]
+    public void AChangeThatCannotBeUndoneStaysActiveAndTheBatchSaysWhy()
+    {
+        _pc.Screens.Add(new MemoryDisplay(@"\\.\DISPLAY1", 60, 60, 144));
+        _engine.RunJournaled("display", @"\\.\DISPLAY1", "Refresh rate: 144 Hz", rec => rec.SetRefreshRate(@"\\.\DISPLAY1", 144));
+        _engine.RunJournaled("game", "g", "Game: cpu priority", rec =>
+            rec.SetValue(RegHive.CurrentUser, @"Software\Pulse Test", "Priority", RegValue.FromDword(1)));
+        IReadOnlyList<ChangeSet> sets = _engine.Journal.All;
+        _pc.Screens.Clear();
+
+        BatchResult all = _engine.RevertAll();
+
+        Assert.Equal(1, all.Failed);
+        Assert.Contains("DISPLAY1", all.Results.Single(r => !r.Success).Message);
+        Assert.Equal((true, false), (sets[0].IsActive, sets[1].IsActive));
+        Assert.True(_engine.RevertChangeSet(sets[1].Id) is { Success: true, Skipped: true });
+    }
 }
