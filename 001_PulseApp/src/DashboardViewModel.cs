@@ -49,10 +49,10 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
     /// </summary>
     private int? _batteryHealth;
     /// <summary>
-    /// Guards LookBack, so a call made while a search is still running returns without starting
-    /// another.
+    /// Guards LookBack, so a call made while a search is still running starts no second one at
+    /// once; _lookAgain makes it run once more when that search ends.
     /// </summary>
-    private bool _isComparing;
+    private bool _isComparing, _lookAgain;
     /// <summary>
     /// Makes the what-is-new card appear at most once per run, however often the page is shown.
     /// </summary>
@@ -654,6 +654,7 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
     {
         if (_isComparing)
         {
+            _lookAgain = true;
             return;
         }
 
@@ -674,6 +675,14 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
         finally
         {
             _isComparing = false;
+        }
+
+        // A call made meanwhile may follow a change or a new left-alone list this search missed.
+        if (_lookAgain)
+        {
+            _lookAgain = false;
+            LookBack();
+            return;
         }
 
         // The card follows the result even after a failure, where the empty list hides it.
