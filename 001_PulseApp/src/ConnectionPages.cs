@@ -163,7 +163,7 @@ public sealed class ConnectionViewModel : PageViewModel
         if (_quiet.Internet.Answered == 0) return true;
 
         void Fact(string name, Func<PingStats, string> read)
-            => Rows.Add(new ConnectionRow(L.T(name), _quiet.Router is { } r ? read(r) : L.T("unknown"), read(_quiet.Internet),
+            => Rows.Add(new ConnectionRow(L.T(name), _quiet.Router is { Answered: > 0 } r ? read(r) : L.T("unknown"), read(_quiet.Internet),
                 _busy is null ? "" : _busy.Internet.Answered == 0 && !name.StartsWith("Lost") ? L.T("none") : read(_busy.Internet)));
         Fact("A ping, as a rule", s => Ms(s.Typical));
         Fact("In slow moments", s => Ms(s.Slow));
@@ -199,8 +199,8 @@ public sealed class ConnectionViewModel : PageViewModel
         List<PingSample> Run(double extra) => [.. Enumerable.Range(0, Pairs).Select(i => new PingSample(i, 1 + random.Next(0, 3), (i == 47 || i == 48) && extra > 0 ? null : 18 + random.Next(0, 4) + (extra > 0 ? extra * (0.5 + 0.5 * Math.Sin(i / 7.0)) + random.Next(0, 18) : 0)))];
     }
 
-    /// <summary>A number of milliseconds, with nothing asked for as a dash.</summary>
-    internal static string Ms(double ms) => !(ms < 1) ? L.F($"{ms:0} ms") : L.T("");
+    /// <summary>A number of milliseconds; under 1 ms (Windows gives such a reply as 0) said so.</summary>
+    internal static string Ms(double ms) => ms >= 1 ? L.F($"{ms:0} ms") : L.T("under 1 ms");
 }
 
 /// <summary>One measurement, a number and a jar for it.</summary>
