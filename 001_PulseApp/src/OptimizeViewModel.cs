@@ -536,7 +536,7 @@ public sealed class OptimizeViewModel : PageViewModel
     private void Discard()
     {
         // Puts every switch back to its live state, which leaves nothing pending.
-        foreach (TweakItemViewModel t in Tweaks) t.SetCheckedSilently(t.IsOn);
+        foreach (TweakItemViewModel t in Tweaks) t.SetCheckedSilently(t.IsOn || t.State == TweakState.Partial);
         UpdatePending();
         // This only puts the state back rather than acting on it, so there is nothing to confirm.
         if (SelectedTabKey == ChangedTab) ShowList();

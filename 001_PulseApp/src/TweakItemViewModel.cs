@@ -29,6 +29,8 @@ public sealed class TweakItemViewModel : ObservableObject
     /// </summary>
     private readonly System.Func<Tweak, Task<IReadOnlyList<TweakDetail>>> _describe;
     private bool _isChecked;
+    /// <summary>Set by the person's own toggle, cleared when a check aligns the switch: a partly-on row turned off and on again is queued to be finished.</summary>
+    private bool _toggled;
     private bool _isOpen;
     private bool _isExpanded;
     private TweakState _state;
@@ -398,6 +400,7 @@ public sealed class TweakItemViewModel : ObservableObject
                 return;
             }
 
+            _toggled = true;
             NotifyPending();
             // Runs after the pending properties have been raised for the new value.
             _changed();
@@ -412,18 +415,19 @@ public sealed class TweakItemViewModel : ObservableObject
     {
         // Writes the field directly instead of going through the setter, so aligning rows after a
         // check never reaches _changed and does not look like a user edit to the owner.
-        if (_isChecked == value)
+        if (_isChecked == value && !_toggled)
         {
             return;
         }
 
+        _toggled = false;
         _isChecked = value;
         OnPropertyChanged(nameof(IsChecked));
         NotifyPending();
     }
 
-    /// <summary>Will be applied when Preview changes runs: switched on but currently off, or only partly on.</summary>
-    public bool WillApply => IsChecked && State is TweakState.Inactive or TweakState.Partial;
+    /// <summary>Will be applied when Preview changes runs: switched on but currently off, or only partly on and switched on again by hand.</summary>
+    public bool WillApply => IsChecked && (State == TweakState.Inactive || State == TweakState.Partial && _toggled);
 
     /// <summary>Will be reverted when Preview changes runs: was on, or partly on, and switched off.</summary>
     public bool WillRevert => !IsChecked && (IsOn || State == TweakState.Partial);
