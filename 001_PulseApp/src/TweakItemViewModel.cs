@@ -276,6 +276,7 @@ public sealed class TweakItemViewModel : ObservableObject
             OnPropertyChanged(nameof(SwitchTip));
             OnPropertyChanged(nameof(DetailsNote));
             OnPropertyChanged(nameof(WasOn));
+            OnPropertyChanged(nameof(IsOn));
             // Caution depends on IsByPulse, and the pending properties depend on IsOn, so both
             // groups are raised whenever the state moves.
             NotifyCaution();
