@@ -79,6 +79,30 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void PartlySetTweakIsFinishedOrTurnedOffAndARepairReadsWindowsOwnOnValuesAsOn()
+    {
+        _pc.Registry.Set(RegHive.CurrentUser, Mouse, "MouseSpeed", RegValue.FromText("0"));
+        Assert.Equal(TweakState.Partial, StateOf("input.mouseaccel"));
+        Assert.True(_engine.Revert(["input.mouseaccel"]).Results.Single().Success);
+        Assert.Equal(("1", TweakState.Inactive), (Reg(Mouse, "MouseSpeed")!.Data, StateOf("input.mouseaccel")));
+
+        _pc.Registry.Set(RegHive.CurrentUser, Mouse, "MouseSpeed", RegValue.FromText("0"));
+        Assert.True(_engine.Apply(["input.mouseaccel"], Free, false).Results.Single().Success);
+        Assert.Equal(TweakState.Applied, StateOf("input.mouseaccel"));
+        Assert.Equal(2, _engine.Journal.All[^1].Steps.Count);
+
+        // Microsoft's own "mitigations on" (0 under mask 3) is on; scripts' 3 under mask 3 is off.
+        const string memory = @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management";
+        _pc.Registry.Set(RegHive.LocalMachine, memory, "FeatureSettingsOverride", RegValue.FromDword(0));
+        _pc.Registry.Set(RegHive.LocalMachine, memory, "FeatureSettingsOverrideMask", RegValue.FromDword(3));
+        Assert.Equal(TweakState.Active, StateOf("repair.mitigations"));
+        _pc.Registry.Set(RegHive.LocalMachine, memory, "FeatureSettingsOverride", RegValue.FromDword(3));
+        Assert.Equal(TweakState.Inactive, StateOf("repair.mitigations"));
+        Assert.True(_engine.Apply(["repair.mitigations"], Free, false).Results.Single().Success);
+        Assert.Equal(RegValue.FromDword(0), _pc.Registry.Get(RegHive.LocalMachine, memory, "FeatureSettingsOverride"));
+    }
+
+    [Fact]
     public void ProTweakIsRefusedOnFreeAndAppliedOnPro()
     {
         Assert.Null(_engine.Apply([], Free, createRestorePoint: true).RestorePoint);
