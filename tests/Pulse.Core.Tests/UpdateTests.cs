@@ -63,7 +63,8 @@ public sealed class UpdateTests : IDisposable
     [Fact]
     public async Task InstallHandsOverWithItsSwitchesAndGivesUpAfterThreeAttempts()
     {
-        _server.Publish("1.3.0", Setup);
+        // A four-part release is recorded in three parts, as the setup's DoNotCount looks for it.
+        _server.Publish("1.3.0.0", Setup);
         var updater = Updater();
         var ready = (await updater.Fetch(_ => { }, CancellationToken.None))!;
 
@@ -82,5 +83,8 @@ public sealed class UpdateTests : IDisposable
         Assert.False(updater.Install(ready, relaunch: false));
         Assert.Equal(3, _started.Count);
         Assert.Equal(["1.3.0", "1.3.0", "1.3.0"], File.ReadAllLines(Path.Combine(_dir, "attempts.txt")));
+        // Somebody pressing Update now is still heard after Pulse gave up on its own.
+        Assert.True(updater.Install(ready, relaunch: true, consent: true));
+        Assert.Equal(4, _started.Count);
     }
 }

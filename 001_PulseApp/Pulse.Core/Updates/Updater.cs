@@ -98,23 +98,24 @@ public sealed class Updater
     public bool HasGivenUp(ReadyUpdate ready)
     {
         if (Full(ready.Release.Version) <= Full(Current) || !File.Exists(Attempts)) return false;
-        string version = ready.Release.Version.ToString();
+        string version = Tried(ready.Release.Version);
         return File.ReadLines(Attempts).Count(line => line.Trim() == version) >= GiveUpAfter;
     }
 
     /// <summary>
     /// Starts the checked setup with /update, plus /restart to reopen Pulse after it, and /S to run
-    /// silently when nobody consented to a prompt. False when this release was given up on.
+    /// silently when nobody consented to a prompt. False when this release was given up on and
+    /// nobody asked for it (the page still offers Update now then).
     /// Throws when the setup has gone, no longer matches, or cannot start.
     /// </summary>
     public bool Install(ReadyUpdate ready, bool relaunch, bool consent = false)
     {
-        if (HasGivenUp(ready)) return false;
+        if (!consent && HasGivenUp(ready)) return false;
         if (!Matches(ready.Release, ready.File))
             throw new InvalidDataException($"The setup of Pulse {ready.Release.Version} has changed since it was checked.");
 
         Directory.CreateDirectory(_folder);
-        File.AppendAllText(Attempts, ready.Release.Version + Environment.NewLine);
+        File.AppendAllText(Attempts, Tried(ready.Release.Version) + Environment.NewLine);
         var info = new ProcessStartInfo(ready.File)
         {
             // With consent, the shell may show the UAC prompt; without, the setup inherits Pulse's rights.
@@ -169,6 +170,9 @@ public sealed class Updater
         using var stream = File.OpenRead(file);
         return Convert.ToHexString(SHA256.HashData(stream)).Equals(release.Sha256, StringComparison.OrdinalIgnoreCase);
     }
+
+    /// <summary>A version as attempts.txt holds it: three parts, as the setup's Work.Version, which DoNotCount matches.</summary>
+    private static string Tried(Version v) => Full(v).ToString(3);
 
     /// <summary>A version with its missing parts as 0, so 2.1 and 2.1.0.0 compare equal.</summary>
     private static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
