@@ -55,7 +55,12 @@ public sealed class PulseHost
     /// <summary>The Windows build changed since the last run.</summary>
     public bool WindowsUpdated { get; }
 
-    public void SaveSettings() => Settings.Save();
+    /// <summary>Saves the settings; one that cannot be written (a run without the rights) is logged and kept for this run.</summary>
+    public void SaveSettings()
+    {
+        try { Settings.Save(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Warn("Settings could not be saved.", ex); }
+    }
 
     /// <summary>Reads the PC and runs every diagnosis check; read only, and throws when a reading fails.</summary>
     public (HardwareSnapshot Hardware, IReadOnlyList<DiagnosticIssue> Issues) Diagnose() =>
