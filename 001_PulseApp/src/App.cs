@@ -76,8 +76,6 @@ public sealed class App : Application
 
         var host = new PulseHost(new WindowsSystem());
         L.Language = L.Pick(host.Settings.Language, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
-        if (CultureInfo.CurrentUICulture.TwoLetterISOLanguageName != L.Language)
-            CultureInfo.CurrentUICulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(L.Language);
 
         var main = _main = new MainViewModel(host);
         var window = new MainWindow { DataContext = main };
