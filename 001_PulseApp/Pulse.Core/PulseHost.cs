@@ -31,6 +31,8 @@ public sealed class PulseHost
         Startup = new StartupService(system);
         Cleanup = new CleanupService(system);
         Device = DeviceInfo.Read(system);
+        DeviceScope scope = Device.IsLaptop ? DeviceScope.Laptop : DeviceScope.Desktop;
+        Presets = [.. Engine.Presets.Where(p => p.Scope == DeviceScope.Any || p.Scope == scope)];
         var run = new RunRecord(typeof(PulseHost).Assembly.GetName().Version?.ToString(3) ?? "", RunRecord.WindowsBuild(system));
         (PulseUpdated, WindowsUpdated) = (run.PulseUpdated, run.WindowsUpdated);
         // Nothing else confirms a stored plan: until the server answers, the account is Free.
@@ -46,7 +48,8 @@ public sealed class PulseHost
     public CleanupService Cleanup { get; }
     public IEnumerable<CleanupTarget> CleanupTargets => CleanupTarget.All;
     public IReadOnlyList<Tweak> Optimizations => Engine.Catalog;
-    public IReadOnlyList<Preset> Presets => Engine.Presets;
+    /// <summary>The built-in presets made for this kind of PC.</summary>
+    public IReadOnlyList<Preset> Presets { get; }
     public DeviceInfo Device { get; }
 
     /// <summary>The first run after Pulse was updated.</summary>

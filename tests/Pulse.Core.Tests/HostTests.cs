@@ -5,7 +5,7 @@ namespace Pulse.Core.Tests;
 public sealed class HostTests
 {
     [Fact]
-    public async Task TheLicenceIsTheConfirmedPlanAloneNotTheDeveloperSetting()
+    public async Task TheLicenceIsTheConfirmedPlanAloneAndALaptopGetsItsPresets()
     {
         using var server = new AccountServer();
         var host = new PulseHost(TestMachine.Laptop(), server.Address);
@@ -14,6 +14,7 @@ public sealed class HostTests
         host.Settings.DeveloperPro = true;
 
         Assert.False(host.License.IsPro);
+        Assert.Equal(["safe", "gaming", "battery"], host.Presets.Select(p => p.Id));
         Assert.False(host.Engine.Apply(["power.ultimate"], host.License, false).Results.Single().Success);
 
         server.SetPro("dev@example.com");
