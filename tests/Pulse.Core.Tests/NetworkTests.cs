@@ -3,6 +3,8 @@ using Pulse.Core.Network;
 
 namespace Pulse.Core.Tests;
 
+// The verdicts are compared with L's text, so these do not run while another test switches the language.
+[Collection("language")]
 public class NetworkTests
 {
     private static readonly ConnectionLink Wifi = new("Wi-Fi", true, false, 866_000_000, IPAddress.Loopback, new WifiInfo(82, "5 GHz"));
