@@ -49,19 +49,6 @@ public class DiagnosisTests
     }
 
     [Fact]
-    public void TheHostsScanCountsOnlyTheStartupAppsThatAreOn()
-    {
-        MemorySystem system = TestMachine.Laptop();
-        foreach (string app in new[] { "A", "B", "C", "D", "E" })
-            system.Registry.Set(RegHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run", app, RegValue.FromText(app + ".exe"));
-        system.Registry.Set(RegHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "E", RegValue.FromBinary([0x03, 0, 0, 0]));
-        using var server = new AccountServer();
-
-        // Five listed, one of them switched off: four is not too many.
-        Assert.Contains(new PulseHost(system, server.Address).Diagnose().Issues, i => i.Id == "startup");
-    }
-
-    [Fact]
     public void TheHardwareChecksFlagWhatHoldsADesktopBackAndAFailedReadingThrows()
     {
         MemorySystem system = TestMachine.Laptop();

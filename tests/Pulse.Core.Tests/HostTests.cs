@@ -1,7 +1,10 @@
+using Pulse.Core.Platform;
 using Pulse.Stubs;
 
 namespace Pulse.Core.Tests;
 
+// PulseHost keeps its settings, journal, sign-in and run record under the one static PulsePaths.DataDir.
+[Collection("data")]
 public sealed class HostTests
 {
     [Fact]
@@ -20,5 +23,18 @@ public sealed class HostTests
         server.SetPro("dev@example.com");
         await host.Account.Refresh();
         Assert.True(host.License.IsPro);
+    }
+
+    [Fact]
+    public void TheHostsScanCountsOnlyTheStartupAppsThatAreOn()
+    {
+        MemorySystem system = TestMachine.Laptop();
+        foreach (string app in new[] { "A", "B", "C", "D", "E" })
+            system.Registry.Set(RegHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run", app, RegValue.FromText(app + ".exe"));
+        system.Registry.Set(RegHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "E", RegValue.FromBinary([0x03, 0, 0, 0]));
+        using var server = new AccountServer();
+
+        // Five listed, one of them switched off: four is not too many.
+        Assert.Contains(new PulseHost(system, server.Address).Diagnose().Issues, i => i.Id == "startup");
     }
 }
