@@ -75,20 +75,6 @@ public sealed class AccountTests : IDisposable
     }
 
     [Fact]
-    public async Task ThePlanIsFreeUntilATestMakesItPro()
-    {
-        var session = await SignedUp("dan@example.com");
-        Assert.False(session.IsPro);
-
-        int changed = 0;
-        session.Changed += () => changed++;
-        _server.SetPro("dan@example.com");
-        await session.Refresh();
-        Assert.True(session.IsPro);
-        Assert.Equal(1, changed);
-    }
-
-    [Fact]
     public async Task AnUnreachableServerLeavesAStoredProPlanUnconfirmed()
     {
         await SignedUp("eve@example.com");

@@ -20,9 +20,12 @@ public sealed class HostTests
         Assert.Equal(["safe", "gaming", "battery"], host.Presets.Select(p => p.Id));
         Assert.False(host.Engine.Apply(["power.ultimate"], host.License, false).Results.Single().Success);
 
+        int changed = 0;
+        host.Account.Changed += () => changed++;
         server.SetPro("dev@example.com");
         await host.Account.Refresh();
         Assert.True(host.License.IsPro);
+        Assert.Equal(1, changed);
     }
 
     [Fact]
