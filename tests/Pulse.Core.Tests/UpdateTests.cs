@@ -24,7 +24,7 @@ public sealed class UpdateTests : IDisposable
         new(_server.Address, _dir, new Version(current), info => { _started.Add(info); return true; }, key ?? _server.PublicKey);
 
     [Fact]
-    public async Task ANewerReleaseIsDownloadedAndChecked()
+    public async Task ANewerReleaseIsDownloadedAndCheckedAndTheSameOneIsNot()
     {
         _server.Publish("1.3.0", Setup);
         double progress = 0;
@@ -34,13 +34,7 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(new Version(1, 3, 0), ready.Release.Version);
         Assert.Equal(Setup, File.ReadAllBytes(ready.File));
         Assert.Equal(1, progress);
-    }
-
-    [Fact]
-    public async Task NothingNewerGivesNull()
-    {
-        _server.Publish("1.2.0", Setup);
-        Assert.Null(await Updater().Fetch(_ => { }, CancellationToken.None));
+        Assert.Null(await Updater(current: "1.3.0.0").Fetch(_ => { }, CancellationToken.None));
     }
 
     [Fact]
