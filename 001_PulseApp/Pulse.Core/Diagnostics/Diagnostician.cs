@@ -4,6 +4,7 @@
  * reports, passes included, so the page can list what is fine. A reading that fails throws.
  */
 using Pulse.Core.Engine;
+using Pulse.Core.Games;
 using Pulse.Core.Hardware;
 using Pulse.Core.Platform;
 
@@ -22,8 +23,6 @@ public sealed class Diagnostician(ISystem system, OptimizationEngine engine, Fun
     private const int WornBatteryPercent = 80;
     /// <summary>A graphics card driver older than this misses the fixes games get.</summary>
     private static readonly TimeSpan OldDriver = TimeSpan.FromDays(365);
-
-    private const string GpuPreferences = @"Software\Microsoft\DirectX\UserGpuPreferences";
 
     /// <summary>Reads the PC and runs every check, in the order the page lists them. Changes nothing.</summary>
     public (HardwareSnapshot Hardware, IReadOnlyList<DiagnosticIssue> Issues) Run()
@@ -160,7 +159,7 @@ public sealed class Diagnostician(ISystem system, OptimizationEngine engine, Fun
         }
         // On a laptop with two chips, Windows lets each game run on the weak one unless told otherwise.
         if (hw.IsLaptop && hw.Gpus.Any(g => g.IsIntegrated) && hw.Gpus.Any(g => !g.IsIntegrated)
-            && system.Registry.Get(RegHive.CurrentUser, GpuPreferences, "DirectXUserGlobalSettings")?.Data.Contains("GpuPreference=2;", StringComparison.Ordinal) != true)
+            && system.Registry.Get(RegHive.CurrentUser, GameTuner.GpuKey, "DirectXUserGlobalSettings")?.Data.Contains("GpuPreference=2;", StringComparison.Ordinal) != true)
         {
             found.Add(new DiagnosticIssue("gpu.hybrid", L.T("Games may run on the weaker graphics chip"),
                 L.T("This laptop has two graphics chips, and Windows picks one for each game. The one inside the processor saves battery but is slower."),

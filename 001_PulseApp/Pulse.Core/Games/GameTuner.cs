@@ -21,7 +21,8 @@ public sealed class GameTuner(OptimizationEngine engine)
 {
     private const string Kind = "game";
     private const string TurnedOff = "Turned off: ";
-    private const string GpuKey = @"Software\Microsoft\DirectX\UserGpuPreferences";
+    /// <summary>Where Windows keeps each program's graphics preference, and its global one.</summary>
+    internal const string GpuKey = @"Software\Microsoft\DirectX\UserGpuPreferences";
     private const string LayersKey = @"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers";
     private const string NoFullscreenOptimizations = "DISABLEDXMAXIMIZEDWINDOWEDMODE";
 
