@@ -25,7 +25,7 @@ public sealed partial class AccountServer : IDisposable
 
     private sealed record Pending(string Email, string Password, string Code);
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = JsonSerializerOptions.Web;
 
     private readonly HttpListener _listener = new();
     private readonly object _gate = new();

@@ -22,7 +22,7 @@ namespace Pulse.Core.Accounts;
 
 public sealed class AccountSession
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = JsonSerializerOptions.Web;
 
     /// <summary>How often a browser sign-in asks the server whether it has finished.</summary>
     private static readonly TimeSpan PollEvery = TimeSpan.FromMilliseconds(500);

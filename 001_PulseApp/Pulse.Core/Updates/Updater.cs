@@ -26,7 +26,7 @@ public sealed class Updater
 {
     private const string SetupMutex = @"Global\getpulse.win.setup";
     private const int GiveUpAfter = 3;
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = JsonSerializerOptions.Web;
 
     private sealed record Signed(string Manifest, string Signature);
     private sealed record Manifest(string Version, string Setup, string Sha256, long Size);
