@@ -62,13 +62,7 @@ public sealed class ChangeJournal
         }
     }
 
-    private void Save()
-    {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        string temp = Path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(_sets, Json));
-        File.Move(temp, Path, overwrite: true);
-    }
+    private void Save() => JsonFile.Save(Path, _sets, Json);
 
     private static List<ChangeSet> Load(string path)
     {

@@ -64,11 +64,5 @@ public sealed record SystemSnapshot
         }
     }
 
-    public void Save(string path)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        string temp = path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temp, path, overwrite: true);
-    }
+    public void Save(string path) => JsonFile.Save(path, this, JsonFile.Indented);
 }

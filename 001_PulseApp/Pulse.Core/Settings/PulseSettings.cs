@@ -10,8 +10,6 @@ namespace Pulse.Core.Settings;
 /// <summary>The settings Pulse keeps between runs.</summary>
 public sealed class PulseSettings
 {
-    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
-
     /// <summary>Games added by hand, by their exe path.</summary>
     public List<string> AddedGames { get; set; } = [];
 
@@ -47,7 +45,7 @@ public sealed class PulseSettings
         PulseSettings? read = null;
         try
         {
-            if (File.Exists(file)) read = JsonSerializer.Deserialize<PulseSettings>(File.ReadAllText(file), Options);
+            if (File.Exists(file)) read = JsonSerializer.Deserialize<PulseSettings>(File.ReadAllText(file), JsonFile.Indented);
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
@@ -67,10 +65,6 @@ public sealed class PulseSettings
     /// <summary>Writes the settings to <paramref name="file"/> (settings.json under DataDir when null). Throws when it cannot.</summary>
     public void Save(string? file = null)
     {
-        file ??= DefaultFile;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
-        string part = file + ".part";
-        File.WriteAllText(part, JsonSerializer.Serialize(this, Options));
-        File.Move(part, file, overwrite: true);
+        JsonFile.Save(file ?? DefaultFile, this, JsonFile.Indented);
     }
 }
