@@ -20,15 +20,7 @@ public sealed class RunRecord
     public RunRecord(string pulseVersion, string windowsBuild, string? file = null)
     {
         file ??= Path.Combine(PulsePaths.DataDir, "lastrun.json");
-        Last? last = null;
-        try
-        {
-            if (File.Exists(file)) last = JsonSerializer.Deserialize<Last>(File.ReadAllText(file));
-        }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-        {
-            Log.Warn("The record of the last run could not be read.", ex);
-        }
+        Last? last = JsonFile.Read<Last>(file, null, "The record of the last run could not be read.");
 
         PulseUpdated = last?.Pulse is { } pulse && pulse != pulseVersion;
         WindowsUpdated = last?.Windows is { } windows && windows != windowsBuild;

@@ -47,16 +47,9 @@ public sealed class AccountSession
     {
         Server = server;
         _file = file ?? Path.Combine(PulsePaths.DataDir, "account.json");
-        try
+        if (JsonFile.Read<Stored>(_file, Json, "The stored sign-in could not be read, so Pulse starts signed out.") is { Email: not null, Token: not null } stored)
         {
-            if (File.Exists(_file) && JsonSerializer.Deserialize<Stored>(File.ReadAllText(_file), Json) is { Email: not null, Token: not null } stored)
-            {
-                (_email, _token, _storedPro) = (stored.Email, stored.Token, stored.Plan == "pro");
-            }
-        }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-        {
-            Log.Warn("The stored sign-in could not be read, so Pulse starts signed out.", ex);
+            (_email, _token, _storedPro) = (stored.Email, stored.Token, stored.Plan == "pro");
         }
     }
 

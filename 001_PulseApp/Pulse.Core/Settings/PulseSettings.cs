@@ -3,8 +3,6 @@
  * a missing file gives the defaults, and so does a damaged one, with a line in the log. Save writes
  * a whole new file and then moves it over the old one, so a crash mid-save leaves the old file.
  */
-using System.Text.Json;
-
 namespace Pulse.Core.Settings;
 
 /// <summary>The settings Pulse keeps between runs.</summary>
@@ -42,17 +40,8 @@ public sealed class PulseSettings
     public static PulseSettings Load(string? file = null)
     {
         file ??= DefaultFile;
-        PulseSettings? read = null;
-        try
-        {
-            if (File.Exists(file)) read = JsonSerializer.Deserialize<PulseSettings>(File.ReadAllText(file), JsonFile.Indented);
-        }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-        {
-            Log.Warn($"The settings in {file} could not be read, so the defaults are used.", ex);
-        }
-
-        read ??= new PulseSettings();
+        PulseSettings read = JsonFile.Read<PulseSettings>(file, JsonFile.Indented, $"The settings in {file} could not be read, so the defaults are used.")
+            ?? new PulseSettings();
         // A file may hold null where a list or a language belongs; the app counts on neither being null.
         read.AddedGames ??= [];
         read.HiddenGames ??= [];
