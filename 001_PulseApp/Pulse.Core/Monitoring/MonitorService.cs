@@ -70,7 +70,7 @@ public sealed class MonitorService : IDisposable
     private static double? GpuLoad(IReadOnlyList<GpuEngineLoad> engines)
     {
         var perAdapter = engines
-            .Where(e => e.Instance.EndsWith("engtype_3D", StringComparison.OrdinalIgnoreCase))
+            .Where(e => GpuEngineLoad.Is3D(e.Instance))
             .GroupBy(e => Adapter(e.Instance), StringComparer.OrdinalIgnoreCase)
             .Select(g => g.Sum(e => e.Percent))
             .ToList();

@@ -29,12 +29,17 @@ public interface ICounterSet : IDisposable
 /// <summary>
 /// One read of the counters. CpuPercent is "% Processor Utility" (may pass 100 under boost),
 /// PerformanceLimitPercent is "% Performance Limit" (100 = not held back), and GpuEngines lists
-/// each "GPU Engine" instance with its utilization. Null: the counter gave no reading.
+/// "GPU Engine" instances with their utilization: at least the 3D ones, the only ones MonitorService
+/// counts (Windows opens counters for those alone). Null: the counter gave no reading.
 /// </summary>
 public sealed record CounterReading(double? CpuPercent, double? PerformanceLimitPercent, IReadOnlyList<GpuEngineLoad> GpuEngines);
 
 /// <summary>One GPU engine instance, named as Windows names it ("pid_4_luid_0x0_0x1_phys_0_eng_0_engtype_3D").</summary>
-public readonly record struct GpuEngineLoad(string Instance, double Percent);
+public readonly record struct GpuEngineLoad(string Instance, double Percent)
+{
+    /// <summary>Whether the instance is a 3D engine, which is what the graphics load adds up.</summary>
+    public static bool Is3D(string instance) => instance.EndsWith("engtype_3D", StringComparison.OrdinalIgnoreCase);
+}
 
 public readonly record struct MemoryStatus(ulong TotalBytes, ulong AvailableBytes);
 

@@ -53,7 +53,7 @@ public sealed partial class WindowsSystem
     private static extern bool GetSystemPowerStatus(out SystemPowerStatus status);
 }
 
-/// <summary>The processor counters, and one counter per GPU engine instance, kept while they exist.</summary>
+/// <summary>The processor counters, and one counter per 3D GPU engine instance, kept while they exist.</summary>
 [SupportedOSPlatform("windows")]
 internal sealed class WindowsCounters : ICounterSet
 {
@@ -102,7 +102,8 @@ internal sealed class WindowsCounters : ICounterSet
         string[] names;
         try
         {
-            names = new PerformanceCounterCategory("GPU Engine").GetInstanceNames();
+            // Only the 3D engines count; each counter's read fetches the whole category again, every second.
+            names = [.. new PerformanceCounterCategory("GPU Engine").GetInstanceNames().Where(GpuEngineLoad.Is3D)];
         }
         catch (InvalidOperationException)
         {
