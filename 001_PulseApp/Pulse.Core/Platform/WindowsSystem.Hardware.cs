@@ -39,12 +39,7 @@ public sealed partial class WindowsSystem
             IList<object> values = ((EventLogRecord)last).GetPropertyValues(selector);
             return values.Count > 0 && values[0] is { } ms ? Convert.ToInt32(ms, System.Globalization.CultureInfo.InvariantCulture) : null;
         }
-        catch (EventLogException ex)
-        {
-            Log.Warn("The boot time could not be read.", ex);
-            return null;
-        }
-        catch (UnauthorizedAccessException ex)
+        catch (Exception ex) when (ex is EventLogException or UnauthorizedAccessException)
         {
             Log.Warn("The boot time could not be read.", ex);
             return null;
