@@ -96,9 +96,9 @@ public sealed class ChangeItemViewModel : ObservableObject
 
     public bool CanRevert => Change.IsActive;
 
-    public string StepsText => Change.Steps.Count == 1
+    public string StepsText => Details.Count == 1
         ? L.T("1 setting")
-        : L.F($"{Change.Steps.Count} settings");
+        : L.F($"{Details.Count} settings");
 
     public string Status => Change.IsActive
         ? L.T("Active")

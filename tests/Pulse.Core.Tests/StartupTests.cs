@@ -68,4 +68,31 @@ public sealed class StartupTests : OnTempFolder
         Assert.True(startup.List().Single(e => e.Name == "Notes").Enabled);
         Assert.Equal(RegValue.FromBinary(Off), engine.Journal.ActiveFor("startup", notes.Id)!.Steps.OfType<RegistryUndo>().First().Previous);
     }
+
+    [Fact]
+    public void UndoingOneOffUnderAKeyPulseCreatedLeavesTheOthersValue()
+    {
+        Machine.Registry.Set(RegHive.LocalMachine, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run", "Helper",
+            RegValue.FromText(@"C:\Helper\helper.exe"));
+        var startup = new StartupService(Machine);
+        var engine = new OptimizationEngine(Machine, new ChangeJournal(Path.Combine(Root, "journal.json")));
+        StartupEntry Entry(string name) => startup.List().Single(e => e.Name == name);
+        void Off(string name) => Assert.True(engine.RunJournaled("startup", Entry(name).Id, "Startup off: " + name,
+            rec => startup.SetEnabled(Entry(name), false, rec)).Success);
+
+        // Both off under the Run32 key the first one created, then everything reverted: the key is gone again.
+        Off("Updater");
+        Off("Helper");
+        Assert.All(engine.RevertAll().Results, r => Assert.True(r.Success));
+        Assert.False(Machine.Registry.KeyExists(RegHive.LocalMachine, Approved + "Run32"));
+        Assert.True(Entry("Helper").Enabled && Entry("Updater").Enabled);
+
+        // The one whose set created the key back on: the other's value and set stay.
+        Off("Updater");
+        Off("Helper");
+        Assert.True(engine.RevertChangeSet(engine.Journal.ActiveFor("startup", Entry("Updater").Id)!.Id).Success);
+        Assert.True(Entry("Updater").Enabled);
+        Assert.False(Entry("Helper").Enabled);
+        Assert.NotNull(engine.Journal.ActiveFor("startup", Entry("Helper").Id));
+    }
 }

@@ -104,12 +104,20 @@ public sealed record RegistryPartUndo(RegHive Hive, string Key, string Name, Reg
     }
 }
 
-/// <summary>A key Pulse created; undo deletes it with everything under it.</summary>
+/// <summary>A key Pulse created; undo deletes it once nothing under it holds a value, so later changes keep theirs.</summary>
 public sealed record CreatedKeyUndo(RegHive Hive, string Key) : UndoStep
 {
     internal override void Redo(ISystem system) => system.Registry.CreateKey(Hive, Key);
-    internal override void Undo(ISystem system) => system.Registry.DeleteKey(Hive, Key);
+
+    internal override void Undo(ISystem system)
+    {
+        if (!HoldsValues(system.Registry, Key)) system.Registry.DeleteKey(Hive, Key);
+    }
+
     internal override bool Holds(ISystem system) => system.Registry.KeyExists(Hive, Key);
+
+    private bool HoldsValues(IRegistry registry, string key) =>
+        registry.ValueNames(Hive, key).Count > 0 || registry.SubKeys(Hive, key).Any(sub => HoldsValues(registry, key + "\\" + sub));
 }
 
 public sealed record ServiceUndo(string Service, ServiceStart Previous) : UndoStep
