@@ -239,9 +239,9 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
         {
             page.PropertyChanged += (_, e) =>
             {
-                // Only the busy flag changing marks a scan starting or finishing. Every other
-                // property change is ignored.
-                if (e.PropertyName != nameof(IsBusy))
+                // Only the busy flag changing marks a scan starting or finishing, and a failed
+                // Diagnosis scan says so after it. Every other property change is ignored.
+                if (e.PropertyName is not (nameof(IsBusy) or nameof(DiagnosisViewModel.ScanFailed)))
                 {
                     return;
                 }

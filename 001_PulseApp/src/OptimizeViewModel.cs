@@ -516,9 +516,9 @@ public sealed class OptimizeViewModel : PageViewModel
 
         HashSet<string> ids = [.. item.Preset.TweakIds];
         // Locked or otherwise fixed switches are left as they are, and MatchesPreset ignores them
-        // the same way.
+        // the same way. A partly-on tweak the preset names is queued to be finished.
         foreach (TweakItemViewModel tweak in Tweaks.Where(t => t.CanToggle))
-            tweak.SetCheckedSilently(IsWanted(tweak, ids));
+            tweak.SetCheckedSilently(IsWanted(tweak, ids), toggled: tweak.State == TweakState.Partial && ids.Contains(tweak.Tweak.Id));
 
         // The changed tab filters on the pending state; CollectionViewSource only re-evaluates its
         // Filter on Refresh(), so without this that tab's membership stays frozen on screen.
@@ -526,8 +526,8 @@ public sealed class OptimizeViewModel : PageViewModel
         if (SelectedTabKey == ChangedTab) ShowList();
     }
 
-    /// <summary>Tweaks that stay on whatever preset is picked.</summary>
-    private static bool Stays(TweakItemViewModel t) => t.State == TweakState.Active || (t.IsLocked && t.IsOn);
+    /// <summary>Tweaks that stay as they are whatever preset is picked: on before Pulse, partly on, or locked and on.</summary>
+    private static bool Stays(TweakItemViewModel t) => t.State is TweakState.Active or TweakState.Partial || (t.IsLocked && t.IsOn);
 
     /// <summary>Whether a preset wants this tweak switched on.</summary>
     private static bool IsWanted(TweakItemViewModel t, HashSet<string> preset) =>

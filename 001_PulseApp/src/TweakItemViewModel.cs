@@ -410,18 +410,19 @@ public sealed class TweakItemViewModel : ObservableObject
 
     /// <summary>
     /// Used when a check reads the PC state back, so the queued switches match what is actually
-    /// set once the checked focus is applied.
+    /// set once the checked focus is applied. Toggled queues finishing a partly-on tweak, as
+    /// switching it on again by hand does.
     /// </summary>
-    internal void SetCheckedSilently(bool value)
+    internal void SetCheckedSilently(bool value, bool toggled = false)
     {
         // Writes the field directly instead of going through the setter, so aligning rows after a
         // check never reaches _changed and does not look like a user edit to the owner.
-        if (_isChecked == value && !_toggled)
+        if (_isChecked == value && _toggled == toggled)
         {
             return;
         }
 
-        _toggled = false;
+        _toggled = toggled;
         _isChecked = value;
         OnPropertyChanged(nameof(IsChecked));
         NotifyPending();
