@@ -1,8 +1,9 @@
 /*
  * The start. Main waits for the closing copy when Settings restarted Pulse (--again), reads the
- * smoke switches, and runs the application; its exit code is the application's. OnStartup builds
- * the host on Windows itself, picks the language, builds the main model and window, selects the
- * Dashboard, opens the first screen until it has been done once, and starts looking for updates.
+ * smoke switches (a switch missing its value is logged and ends it with 1), and runs the
+ * application; its exit code is the application's. OnStartup builds the host on Windows itself,
+ * picks the language, builds the main model and window, selects the Dashboard, opens the first
+ * screen until it has been done once (not in a smoke run), and starts looking for updates.
  * A smoke run starts once the window has drawn itself. On the way out the dashboard's timers
  * stop, the update check is cancelled and a downloaded update is installed, unless Windows is
  * ending the session.
@@ -44,7 +45,14 @@ public sealed class App : Application
     public static int Main(string[] args)
     {
         if (args.Contains("--again", StringComparer.OrdinalIgnoreCase)) WaitForClosingCopy();
-        return new App(SmokeOptions.Parse(args)).Run();
+        SmokeOptions? smoke;
+        try { smoke = SmokeOptions.Parse(args); }
+        catch (ArgumentException ex)
+        {
+            Log.Error("Pulse could not read its switches.", ex);
+            return 1;
+        }
+        return new App(smoke).Run();
     }
 
     /// <summary>Waits for the other copies of Pulse to exit, as the one that started this one is closing.</summary>
@@ -82,7 +90,8 @@ public sealed class App : Application
         var window = new MainWindow { DataContext = main };
         MainWindow = window;
         main.Selected = main.Dashboard;
-        if (!host.Settings.WelcomeDone) main.Welcome.Open();
+        // A smoke run leaves it closed: its --welcome pass shows it by itself.
+        if (!host.Settings.WelcomeDone && _smoke is null) main.Welcome.Open();
         main.Update.Start(_closing.Token);
 
         if (_smoke is { } options)
