@@ -30,11 +30,11 @@ public sealed class ChangeLogHistory : FrameworkElement
     public static readonly DependencyProperty EventsProperty =
         Register<System.Collections.IEnumerable?>(nameof(Events), null);
     public static readonly DependencyProperty HighProperty =
-        Register(nameof(High), Brushes.White);
+        Register<Brush>(nameof(High), Brushes.White);
     public static readonly DependencyProperty RestProperty =
-        Register(nameof(Rest), Brushes.Gray);
+        Register<Brush>(nameof(Rest), Brushes.Gray);
     public static readonly DependencyProperty TickProperty =
-        Register(nameof(Tick), Brushes.Gray);
+        Register<Brush>(nameof(Tick), Brushes.Gray);
     /// <summary>
     /// Opacity at the top of the fill, clamped to 0..1 when drawn; zero or below draws no fill.
     /// </summary>

@@ -21,11 +21,11 @@ namespace Pulse.App;
 public sealed class ChangeLogTrace : FrameworkElement
 {
     public static readonly DependencyProperty HighProperty =
-        Register(nameof(High), Brushes.White);
+        Register<Brush>(nameof(High), Brushes.White);
     public static readonly DependencyProperty LowProperty =
-        Register(nameof(Low), Brushes.Gray);
+        Register<Brush>(nameof(Low), Brushes.Gray);
     public static readonly DependencyProperty RestProperty =
-        Register(nameof(Rest), Brushes.Gray);
+        Register<Brush>(nameof(Rest), Brushes.Gray);
     /// <summary>
     /// When null, no ghost bracket is drawn.
     /// </summary>
