@@ -100,7 +100,7 @@ public sealed class UpdateViewModel : ObservableObject
 
     public RelayCommand Command { get; }
 
-    /// <summary>Whether this copy of Pulse can update itself: it is an installed one, and it is allowed to.</summary>
+    /// <summary>Whether this copy of Pulse can update itself: it is an installed one.</summary>
     public bool CanUpdate => _available;
 
     /// <summary>Whether there is a new version that has already been downloaded, so the button means what it says.</summary>
@@ -149,7 +149,7 @@ public sealed class UpdateViewModel : ObservableObject
             if (_working) return _progress > 0 ? L.F("Downloading the new version, {0:0%}.", _progress) : L.T("Looking for a new version.");
             if (IsReady)
             {
-                return Automatic && !_givenUp
+                return Automatic && !_givenUp && Environment.IsPrivilegedProcess
                     ? L.F("Pulse {0} is ready. It installs by itself when you close Pulse.", _ready!.Release.Version)
                     : L.F("Pulse {0} is ready. Press Update now to install it.", _ready!.Release.Version);
             }
@@ -172,8 +172,9 @@ public sealed class UpdateViewModel : ObservableObject
         // Kept so that Look passes the same token to Fetch.
         _closing = closing;
 
-        // Only an installed copy running with the rights to replace itself updates itself.
-        _available = Installed.IsThisCopy() && Environment.IsPrivilegedProcess;
+        // Only an installed copy updates itself; Update now asks for the rights through the consent
+        // prompt, and the quiet install on exit needs them already (see InstallOnExit).
+        _available = Installed.IsThisCopy();
         // _available is only set here, so before Start runs it is false, and Look and
         // InstallOnExit do nothing.
         Notify();
@@ -249,7 +250,7 @@ public sealed class UpdateViewModel : ObservableObject
             {
                 _text = L.F("Pulse {0} is the newest version.", _updater.Current);
             }
-            else if (!_told && !asked && Automatic && !_givenUp)
+            else if (!_told && !asked && Automatic && !_givenUp && Environment.IsPrivilegedProcess)
             {
                 // The ready message appears only for an automatic look, with Automatic on and a
                 // release not given up on, and only once per run.
@@ -302,9 +303,9 @@ public sealed class UpdateViewModel : ObservableObject
         {
             // Somebody pressed this button, which is consent to a UAC prompt.
             _started = _updater.Install(_ready, relaunch: true, consent: true);
-            // Shutdown runs whatever Install returned, and _started keeps that result for
+            // Pulse closes only once the installer started, and _started keeps that result for
             // InstallOnExit.
-            Application.Current.Shutdown();
+            if (_started) Application.Current.Shutdown();
         }
         catch (Exception ex)
         {
@@ -331,8 +332,9 @@ public sealed class UpdateViewModel : ObservableObject
     public void InstallOnExit()
     {
         // Nothing is installed on exit if an install was already started, Windows is ending the
-        // session, this copy cannot update itself, or Automatic is off.
-        if (_ready is null || _started || _ending || !_available || !Automatic) return;
+        // session, this copy cannot update itself, Automatic is off, or Pulse lacks the rights the
+        // quiet setup inherits.
+        if (_ready is null || _started || _ending || !_available || !Automatic || !Environment.IsPrivilegedProcess) return;
         // If a setup is already running, the exit install is skipped.
         if (Updater.SetupIsRunning())
         {
