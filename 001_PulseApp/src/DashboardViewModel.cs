@@ -336,12 +336,12 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
         }
 
         _isSampling = true;
+        // Copied to a local so the background call keeps its monitor even if Dispose clears the
+        // field meanwhile; it is disposed here then.
+        MonitorService monitor = _monitor;
         MonitorSample sample;
         try
         {
-            // Copied to a local so the background call keeps its monitor even if Dispose clears
-            // the field meanwhile.
-            MonitorService monitor = _monitor;
             sample = await Task.Run(monitor.Sample);
         }
         catch (Exception ex)
@@ -354,6 +354,7 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
         finally
         {
             _isSampling = false;
+            if (_monitor != monitor) monitor.Dispose();
         }
 
         Show(sample);
@@ -899,7 +900,8 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
     {
         _timer.Stop();
         // While a sample is running, the monitor stays with the background call that still holds
-        // it. The field is cleared either way, which stops all later ticks.
+        // it, and Tick disposes it when the sample ends. The field is cleared either way, which
+        // stops all later ticks.
         if (!_isSampling)
         {
             _monitor?.Dispose();

@@ -39,7 +39,7 @@ public sealed class GlassBackdrop : FrameworkElement
     /// <summary>The element's own corner radius: the backdrop's clip follows it.</summary>
     public static readonly DependencyProperty CornerRadiusProperty =
         DependencyProperty.Register(nameof(CornerRadius), typeof(double), typeof(GlassBackdrop),
-            new PropertyMetadata(0.0, (d, _) => ((GlassBackdrop)d).Place()));
+            new PropertyMetadata(0.0, (d, _) => ((GlassBackdrop)d).InvalidateArrange()));
 
     /// <summary>The tint drawn across the element's bounds.</summary>
     public static readonly DependencyProperty BaseProperty =

@@ -46,7 +46,8 @@ public sealed class OverlayDialogs : ObservableObject, IDialogs
             CountdownSeconds = seconds,
             SecondsLeft = seconds,
         };
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        // On the UI's dispatcher, where Show waits, even when a worker asks.
+        var timer = new DispatcherTimer(DispatcherPriority.Background, Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher) { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += (_, _) =>
         {
             // Ticks still arrive while Show waits, since the nested frame keeps the dispatcher

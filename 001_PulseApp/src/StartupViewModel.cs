@@ -414,9 +414,9 @@ public sealed class StartupViewModel : PageViewModel
             : byPulse == disabled ? L.T("Pulse turned them all off.")
             : L.F("Pulse turned off {0} of them.", byPulse);
         // HasItems is computed from Items.Count, so it is raised here after every rebuild or
-        // toggle.
+        // toggle, and the filter runs again so a toggled row moves to its tab.
         OnPropertyChanged(nameof(HasItems));
-        NotifyEmpty();
+        RefreshView();
     }
 
     private bool Toggle(StartupItemViewModel item, bool enable)

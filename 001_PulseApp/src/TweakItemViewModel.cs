@@ -367,6 +367,7 @@ public sealed class TweakItemViewModel : ObservableObject
             OnPropertyChanged(nameof(IsFixed));
             OnPropertyChanged(nameof(CanToggle));
             OnPropertyChanged(nameof(SwitchTip));
+            OnPropertyChanged(nameof(DetailsNote));
         }
     }
 

@@ -28,7 +28,7 @@ public sealed partial class WelcomeViewModel : ObservableObject
     private const int ShortestPassword = 8;
     private readonly MainViewModel _main;
     /// <summary>
-    /// The cancellation source of the browser sign-in in progress, so that Back can cancel it.
+    /// The cancellation source of the browser sign-in in progress, so that Back and Skip can cancel it.
     /// </summary>
     private System.Threading.CancellationTokenSource _google;
     private bool _isOpen;
@@ -63,7 +63,7 @@ public sealed partial class WelcomeViewModel : ObservableObject
         ForgotCommand = new RelayCommand(() => Step = "forgot", () => !IsWorking);
         ResendCommand = new RelayCommand(() => Resend(), () => !IsWorking);
         BackCommand = new RelayCommand(Back, () => !IsWorking);
-        SkipCommand = new RelayCommand(() => Finish(null), () => !IsWorking);
+        SkipCommand = new RelayCommand(() => { _google?.Cancel(); Finish(null); }, () => !IsWorking);
     }
 
     private AccountSession Account => _main.Host.Account;
@@ -332,7 +332,7 @@ public sealed partial class WelcomeViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            // Back was pressed, and Back already moved the form.
+            // Back or Skip was pressed, and already moved the form.
         }
         catch (Exception exception)
         {

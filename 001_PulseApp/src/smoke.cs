@@ -343,10 +343,9 @@ public sealed class Smoke
         }
 
         // Shrink the window step by step, so the page reflows while things may still be moving.
-        var width = _window.Width;
-        // Read while the script is built, before any step runs, so these are the window's size as
-        // it was at Start.
-        var height = _window.Height;
+        // Read when playback gets here, after the size step, so these are the size the run asked for.
+        double width = 0, height = 0;
+        Step(() => (width, height) = (_window.Width, _window.Height));
         for (var step = 0; step < 12; step++)
         {
             var n = step;
@@ -362,7 +361,7 @@ public sealed class Smoke
 
         Step(() =>
         {
-            // Restores the size read while scripting.
+            // Restores the size read before shrinking.
             _window.Width = width;
             _window.Height = height;
         });
