@@ -139,6 +139,9 @@ public sealed class UpdateViewModel : ObservableObject
 
     public string AutomaticState => L.T(Automatic ? "On" : "Off");
 
+    /// <summary>Whether a ready update goes in as Pulse closes: Automatic is on, and Pulse has the rights the quiet setup inherits.</summary>
+    private bool InstallsOnExit => Automatic && Environment.IsPrivilegedProcess;
+
     public string Text
     {
         get
@@ -149,7 +152,7 @@ public sealed class UpdateViewModel : ObservableObject
             if (_working) return _progress > 0 ? L.F("Downloading the new version, {0:0%}.", _progress) : L.T("Looking for a new version.");
             if (IsReady)
             {
-                return Automatic && !_givenUp && Environment.IsPrivilegedProcess
+                return InstallsOnExit && !_givenUp
                     ? L.F("Pulse {0} is ready. It installs by itself when you close Pulse.", _ready!.Release.Version)
                     : L.F("Pulse {0} is ready. Press Update now to install it.", _ready!.Release.Version);
             }
@@ -250,10 +253,10 @@ public sealed class UpdateViewModel : ObservableObject
             {
                 _text = L.F("Pulse {0} is the newest version.", _updater.Current);
             }
-            else if (!_told && !asked && Automatic && !_givenUp && Environment.IsPrivilegedProcess)
+            else if (!_told && !asked && InstallsOnExit && !_givenUp)
             {
-                // The ready message appears only for an automatic look, with Automatic on and a
-                // release not given up on, and only once per run.
+                // The ready message appears only for an automatic look, when the update installs on
+                // exit and was not given up on, and only once per run.
                 _told = true;
                 _main.Dialogs.Info(L.F("Pulse {0} is ready", found.Release.Version),
                                    L.T("It installs when you close Pulse."));
@@ -334,7 +337,7 @@ public sealed class UpdateViewModel : ObservableObject
         // Nothing is installed on exit if an install was already started, Windows is ending the
         // session, this copy cannot update itself, Automatic is off, or Pulse lacks the rights the
         // quiet setup inherits.
-        if (_ready is null || _started || _ending || !_available || !Automatic || !Environment.IsPrivilegedProcess) return;
+        if (_ready is null || _started || _ending || !_available || !InstallsOnExit) return;
         // If a setup is already running, the exit install is skipped.
         if (Updater.SetupIsRunning())
         {
