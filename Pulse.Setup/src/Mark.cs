@@ -21,17 +21,17 @@ public sealed class Mark : FrameworkElement
 
     protected override Size MeasureOverride(Size available) => new(Wide, High);
 
-    protected override void OnRender(DrawingContext pen)
+    protected override void OnRender(DrawingContext dc)
     {
         // The line with its stroke is scaled to fit the box and centred in it.
         Rect bounds = Line.GetRenderBounds(Stroke);
         double scale = Math.Min(Wide / bounds.Width, High / bounds.Height);
-        pen.PushTransform(new TranslateTransform((Wide - bounds.Width * scale) / 2, (High - bounds.Height * scale) / 2));
-        pen.PushTransform(new ScaleTransform(scale, scale));
-        pen.PushTransform(new TranslateTransform(-bounds.X, -bounds.Y));
-        pen.DrawGeometry(null, Stroke, Line);
-        pen.Pop();
-        pen.Pop();
-        pen.Pop();
+        dc.PushTransform(new TranslateTransform((Wide - bounds.Width * scale) / 2, (High - bounds.Height * scale) / 2));
+        dc.PushTransform(new ScaleTransform(scale, scale));
+        dc.PushTransform(new TranslateTransform(-bounds.X, -bounds.Y));
+        dc.DrawGeometry(null, Stroke, Line);
+        dc.Pop();
+        dc.Pop();
+        dc.Pop();
     }
 }

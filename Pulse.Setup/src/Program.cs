@@ -89,7 +89,7 @@ namespace Pulse.Setup
         {
             // Compares the whole argument while ignoring case, so /s matches /S but /Silent does
             // not.
-            bool Has(string name) => args.Any(by => by.Equals(name, StringComparison.OrdinalIgnoreCase));
+            bool Has(string name) => args.Any(arg => arg.Equals(name, StringComparison.OrdinalIgnoreCase));
 
             SetDefaultDllDirectories(0x00000800);
             SetDllDirectory("");
@@ -153,7 +153,7 @@ namespace Pulse.Setup
                 // Without force, this waits for Pulse to exit on its own; after two minutes the
                 // run fails.
                 if (!Work.WaitForClosed(TimeSpan.FromMinutes(2), force: false))
-                    throw new SetupException("Pulse is still open.", null!);
+                    throw new SetupException("Pulse is still open.");
 
                 if (install)
                 {

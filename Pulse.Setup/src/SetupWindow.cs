@@ -123,16 +123,16 @@ namespace Pulse.Setup
             Say(Pulse.Setup.Say.T(head), "", line: true);
             // _working is cleared in finally, so the failure page can be closed.
             try { await Task.Run(work); return true; }
-            catch (Exception frame)
+            catch (Exception error)
             {
-                Work.Note(failed + ": " + frame);
-                if (frame is SetupException) Work.DoNotCount();
+                Work.Note(failed + ": " + error);
+                if (error is SetupException) Work.DoNotCount();
 
                 // Messages from SetupException, file and access errors are shown as they are; any
                 // other message gets a general failure line in front.
-                string body = frame is SetupException or IOException or UnauthorizedAccessException
-                    ? frame.Message
-                    : Pulse.Setup.Say.T("Something went wrong:") + " " + frame.Message;
+                string body = error is SetupException or IOException or UnauthorizedAccessException
+                    ? error.Message
+                    : Pulse.Setup.Say.T("Something went wrong:") + " " + error.Message;
                 Say(Pulse.Setup.Say.T(failed), body, Pulse.Setup.Say.T("Try again"), again, Pulse.Setup.Say.T("Close"), Close);
                 return false;
             }
@@ -181,7 +181,7 @@ namespace Pulse.Setup
                     Pulse.Setup.Say.T("Update"), () => WhenClosed(() => Install(false), AskToInstall));
             else
                 Say(Pulse.Setup.Say.T("Install Pulse"), Pulse.Setup.Say.F("Version {0}, for Windows 10 and 11. It takes {1} and changes nothing on this PC until you tell it to.", Work.Version, Megabytes(Work.Size)),
-                    Pulse.Setup.Say.T("Install"), () => { var wants = Option.IsChecked == true; WhenClosed(() => Install(wants), AskToInstall); },
+                    Pulse.Setup.Say.T("Install"), () => { var desktop = Option.IsChecked == true; WhenClosed(() => Install(desktop), AskToInstall); },
                     option: Pulse.Setup.Say.T("Put a shortcut on the desktop"), on: true);
         }
 
@@ -235,7 +235,7 @@ namespace Pulse.Setup
                 : Pulse.Setup.Say.F("{0} changes Pulse made to Windows are still on, and stay on without it. To take them back, open Pulse and revert them in the change log first.", held);
             Say(Pulse.Setup.Say.T("Remove Pulse?"), held > 0 ? explain : Pulse.Setup.Say.T("Pulse holds no changes on this PC, so nothing is left behind."),
                 Pulse.Setup.Say.T("Remove"), () => { bool data = Option.IsChecked == true; WhenClosed(() => Remove(data), AskToRemove); },
-                Pulse.Setup.Say.T(held > 0 ? "Open Pulse" : "Keep it"), held > 0 ? (Action)(() => { Program.OpenPulse(); Close(); }) : Close,
+                Pulse.Setup.Say.T(held > 0 ? "Open Pulse" : "Keep it"), held > 0 ? () => { Program.OpenPulse(); Close(); } : Close,
                 Pulse.Setup.Say.T("Also delete its settings, sign-in and change log"));
         }
 
