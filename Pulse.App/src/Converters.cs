@@ -92,7 +92,7 @@ public sealed class ShareWidthConverter : IMultiValueConverter
            && values[0] is IConvertible percent
            && values[1] is double width
             ? Math.Max(0, Math.Clamp(percent.ToDouble(CultureInfo.InvariantCulture), 0, 100) / 100 * width)
-            : (object)0.0;
+            : 0.0;
 
     public object[] ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture)
         => Array.Empty<object>();

@@ -56,7 +56,7 @@ public sealed class DiagnosisViewModel : PageViewModel
         // What the scan reads. A laptop gets a battery row instead
         // of the power plan, and is told which graphics chip games
         // get; a desktop is told where each display is plugged in.
-        bool onBattery = main.IsLaptop;
+        bool isLaptop = main.IsLaptop;
         // The last entry is chosen as a whole, so a laptop lists Battery wear in place of Power
         // plan and the list always has eight rows.
         Checks = new[]
@@ -66,20 +66,20 @@ public sealed class DiagnosisViewModel : PageViewModel
             new CheckItem("Icon.Memory",
                 T("Memory speed, amount and channels")),
             new CheckItem("Icon.Display",
-                onBattery
+                isLaptop
                     ? T("Refresh rate of every display")
                     : T("Refresh rate of every display, and where it is plugged in")),
             new CheckItem("Icon.Disk",
                 T("Drive type, drive health and free space")),
             new CheckItem("Icon.Gpu",
-                onBattery
+                isLaptop
                     ? T("Graphics driver, and which graphics chip games get")
                     : T("Graphics driver")),
             new CheckItem("Icon.Startup",
                 T("Apps that start with Windows")),
             new CheckItem("Icon.Gamepad",
                 T("Windows Game Mode")),
-            onBattery
+            isLaptop
                 ? new CheckItem("Icon.Battery", T("Battery wear"))
                 : new CheckItem("Icon.Power",   T("Power plan")),
         };
@@ -328,7 +328,7 @@ public sealed class DiagnosisViewModel : PageViewModel
         {
             // Hardware and settings are read in one go.
             // Nothing here writes, so there is nothing to undo.
-            var (snap, issues) = await Task.Run(Host.Diagnose);
+            var (_, issues) = await Task.Run(Host.Diagnose);
             // After the await, Present continues on the context that started the scan, where it
             // changes the observable collections the page exposes.
             await Present(issues);
@@ -416,13 +416,13 @@ public sealed class DiagnosisViewModel : PageViewModel
             {
                 // Same check, different answer: what it is about
                 // differs, so the old sentence is not merely stale.
-                var openWas = at >= 0 && Problems[at].ShowSteps;
+                var wasOpen = at >= 0 && Problems[at].ShowSteps;
                 // The open state read just above carries over to the replacement row, so a changed
                 // answer does not collapse steps the user expanded.
                 if (at >= 0) Problems.RemoveAt(at);
                 Problems.Insert(n, new IssueViewModel(issue, Fix)
                 {
-                    ShowSteps = openWas,
+                    ShowSteps = wasOpen,
                 });
             }
         }
@@ -434,17 +434,17 @@ public sealed class DiagnosisViewModel : PageViewModel
         // Group names only mean something when there is more than
         // one group shown, or when the one group is advice. Decide
         // on what is actually shown, not what was fetched.
-        var mixed = Problems.Select(p => p.GroupOrder).Distinct().Count() <= 1
+        var named = Problems.Select(p => p.GroupOrder).Distinct().Count() <= 1
             ? Problems.FirstOrDefault()?.IsAdvice == true
             : true;
         // Starts at -1, so the first row starts a group unless its group order is itself -1; each
         // later row starts one when its order differs from the row above.
-        int inFilter = -1;
+        int lastGroup = -1;
         foreach (var p in Problems)
         {
-            p.StartsGroup = p.GroupOrder != inFilter;
-            p.IsNamed     = mixed;
-            inFilter      = p.GroupOrder;
+            p.StartsGroup = p.GroupOrder != lastGroup;
+            p.IsNamed     = named;
+            lastGroup     = p.GroupOrder;
         }
 
         // Compared with PassedCheck's equality, so an unchanged pass list is left alone and its
@@ -482,7 +482,7 @@ public sealed class DiagnosisViewModel : PageViewModel
         // problems of which 2 are security, the headline reads 2 protections off and 3 things
         // holding the PC back.
         int security = Problems.Count(p => p.IsSecurity);
-        int hardware = Problems.Count(p => p.IsAdvice);
+        int advice = Problems.Count(p => p.IsAdvice);
         int general  = problemCount - security;
 
         ProblemCount          = problemCount;
@@ -496,7 +496,7 @@ public sealed class DiagnosisViewModel : PageViewModel
         // both.
         Headline = (security, general) switch
         {
-            (0, 0) => hardware > 0
+            (0, 0) => advice > 0
                 ? T("Nothing here needs fixing")
                 : T("Nothing is holding this PC back"),
             (0, 1) => T("1 thing is holding this PC back"),
@@ -512,7 +512,7 @@ public sealed class DiagnosisViewModel : PageViewModel
         // Any security count above zero reaches the last arm, whatever general is.
         Summary = (security, general) switch
         {
-            (0, 0) when hardware > 0 =>
+            (0, 0) when advice > 0 =>
                 T("Nothing is set wrong. What is listed below is about the hardware itself, and worth a look before you tune anything."),
             (0, 0) => Passed.Count == 1
                 ? T("The one check passed. What is left is tuning, on the Optimize screen.")

@@ -72,7 +72,7 @@ public sealed class IssueViewModel : ObservableObject
     public DiagnosticIssue Issue { get; }
     public string Title => Issue.Title;
     public string Detail => Issue.Detail;
-    /// <summary>Pre-hardening built-ins have no description to show.</summary>
+    /// <summary>An issue with no detail has no description to show.</summary>
     public bool HasDetail => Issue.Detail.Length > 0;
     /// <summary>
     /// The raw enum name, unlike ImpactText, which is the translated label.

@@ -83,11 +83,11 @@ public sealed class SettingsColumns : Panel
         // Side by side, the panel is as tall as the taller column.
         if (plan.Beside) return new Size(plan.Lead + Gap + plan.Side, Math.Max(stacked, side));
 
-        double width2 = Math.Max(plan.Lead, InternalChildren.Count >= 2 ? plan.Side : 0);
+        double stackedWidth = Math.Max(plan.Lead, InternalChildren.Count >= 2 ? plan.Side : 0);
         // StackGap is added only when the side has height, so a collapsed side leaves no gap.
         // ArrangeOverride applies the same rule.
         double gap = InternalChildren.Count >= 2 && side > 0 ? StackGap : 0;
-        return new Size(width2, stacked + gap + side);
+        return new Size(stackedWidth, stacked + gap + side);
     }
 
     protected override Size ArrangeOverride(Size finalSize)

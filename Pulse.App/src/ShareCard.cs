@@ -49,8 +49,8 @@ public static class ShareCard
         DrawingVisual canvas = new();
         System.Windows.Media.RenderOptions.SetBitmapScalingMode(
             canvas, System.Windows.Media.BitmapScalingMode.HighQuality);
-        using (DrawingContext pen = canvas.RenderOpen())
-            Draw(pen, facts, link);
+        using (DrawingContext dc = canvas.RenderOpen())
+            Draw(dc, facts, link);
         // At 96 dpi one drawing unit is one pixel, so the bitmap matches the card. It is rendered
         // in Pbgra32, and the Bgr24 copy drops the alpha channel, which the opaque ground leaves
         // unused.
@@ -64,19 +64,19 @@ public static class ShareCard
     }
 
     /// <summary>Paints the card.</summary>
-    private static void Draw(DrawingContext pen, ShareFacts facts, string link)
+    private static void Draw(DrawingContext dc, ShareFacts facts, string link)
     {
         // Keeps the oversized photo inside the card; the matching Pop is the method's last line.
-        pen.PushClip(new RectangleGeometry(new Rect(0, 0, Width, Height)));
-        pen.DrawRectangle(Ground, null, new Rect(0, 0, Width, Height));
+        dc.PushClip(new RectangleGeometry(new Rect(0, 0, Width, Height)));
+        dc.DrawRectangle(Ground, null, new Rect(0, 0, Width, Height));
 
         // The photo on the right, faded into the ground at its left edge.
         BitmapImage photo = new(new Uri(
             "pack://application:,,,/Assets/mark/006.jpg"));
-        pen.DrawImage(photo, new Rect(398, -236, 1050, 1200));
+        dc.DrawImage(photo, new Rect(398, -236, 1050, 1200));
         // Horizontal gradient over x 390 to 720: solid ground colour for its first 12%, then
         // fading out, so it hides the photo's left edge at x 398.
-        pen.DrawRectangle(new LinearGradientBrush(new GradientStopCollection
+        dc.DrawRectangle(new LinearGradientBrush(new GradientStopCollection
         {
             new GradientStop(Color.FromRgb(6, 7, 8), 0),
             new GradientStop(Color.FromRgb(6, 7, 8), 0.12),
@@ -84,27 +84,27 @@ public static class ShareCard
         }, 0), null, new Rect(390, 0, 330, Height));
 
         // The mark, scaled into the top-left corner.
-        pen.PushTransform(new TransformGroup
+        dc.PushTransform(new TransformGroup
         {
             Children = { new ScaleTransform(0.56, 0.56),
                          new TranslateTransform(64, 52) }
         });
         // The scale applies before the translate, so the path is shrunk to 0.56 and then moved to
         // (64, 52). The 8 px stroke shrinks with it to about 4.5 px.
-        pen.DrawGeometry(null, new System.Windows.Media.Pen(Ice, 8) { MiterLimit = 2.2 },
+        dc.DrawGeometry(null, new System.Windows.Media.Pen(Ice, 8) { MiterLimit = 2.2 },
             System.Windows.Media.Geometry.Parse("M12 25 H33.5 L40 36 L50 -3 L60 47 L66.5 25 H88"));
-        pen.Pop();
+        dc.Pop();
 
         // The name, then the number and its words.
-        Write(pen, "Pulse", 128, 48, 30, Ink, wide: true, family: "Font.Brand");
+        Write(dc, "Pulse", 128, 48, 30, Ink, wide: true, family: "Font.Brand");
         double y = 158;
         // Each Write returns its line height, so y moves below the count and then the sentence,
         // plus gaps of 2 and 30 px.
-        y += Write(pen, Count(facts), 68, y, 112, Ink, wide: true) + 2;
-        y += Write(pen, L.T("checks passed on my PC"), 72, y, 33, Ink, wide: true, heavy: false) + 30;
+        y += Write(dc, Count(facts), 68, y, 112, Ink, wide: true) + 2;
+        y += Write(dc, L.T("checks passed on my PC"), Left, y, 33, Ink, wide: true, heavy: false) + 30;
 
         // One bar per check, raised where it found something.
-        double left = 72;
+        double left = Left;
         foreach (TallyCell cell in facts.Tally)
         {
             // A new group adds 14 px before its bar; bars are 14 px wide with 8 px between them.
@@ -119,7 +119,7 @@ public static class ShareCard
             };
             // Lit bars are 42 px tall from y, and the rest are 24 px tall from y + 18, so all
             // bottoms line up at y + 42. A 'pulse' cell is tinted Ice but stays short.
-            pen.DrawRoundedRectangle(tint, null,
+            dc.DrawRoundedRectangle(tint, null,
                 new Rect(left, y + (lit ? 0 : 18), 14, lit ? 42 : 24), 3, 3);
             left += 22;
         }
@@ -131,22 +131,22 @@ public static class ShareCard
         if (facts.Settings > 0)
             made.Add(facts.Settings == 1 ? L.T("1 setting on") : L.F($"{facts.Settings} settings on"));
         if (made.Count > 0)
-            Write(pen, string.Join(", ", made), 72, y, L.IsRussian ? 21 : 25, Quiet, heavy: false);
+            Write(dc, string.Join(", ", made), Left, y, L.IsRussian ? 21 : 25, Quiet, heavy: false);
 
         // With a link the card names its site and path; without one,
         // where to get the program.
-        Write(pen, L.T(link.Length > 0 ? "A week of Pulse Pro for you:" : "Check your own PC:"),
-            72, 506, 23, Quiet, heavy: false);
+        Write(dc, L.T(link.Length > 0 ? "A week of Pulse Pro for you:" : "Check your own PC:"),
+            Left, 506, 23, Quiet, heavy: false);
         // Authority plus AbsolutePath drops the scheme, query and fragment. A link that is not an
         // absolute URI makes the Uri constructor throw.
-        Write(pen, link.Length > 0 ? new Uri(link).Authority + new Uri(link).AbsolutePath
+        Write(dc, link.Length > 0 ? new Uri(link).Authority + new Uri(link).AbsolutePath
                                    : "pc-check.example",
-            72, 538, 33, Ice, wide: true, heavy: false);
-        pen.Pop();
+            Left, 538, 33, Ice, wide: true, heavy: false);
+        dc.Pop();
     }
 
     /// <summary>Draws one line and returns its height.</summary>
-    private static double Write(DrawingContext pen, string words, double x, double y,
+    private static double Write(DrawingContext dc, string words, double x, double y,
         double size, Brush brush, bool wide = false, bool heavy = true, string? family = null)
     {
         // Fonts are application resources found by key. FindResource throws when a key is missing,
@@ -158,7 +158,7 @@ public static class ShareCard
             wide ? FontStretches.Expanded : FontStretches.Normal);
         FormattedText text = new(words, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
             face, size, brush, 1);
-        pen.DrawText(text, new Point(x, y));
+        dc.DrawText(text, new Point(x, y));
         return text.Height;
     }
 

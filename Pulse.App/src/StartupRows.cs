@@ -89,11 +89,11 @@ public static class StartupRows
 
         // The row starts 6 px low and invisible, and both animations share one delay; this
         // replaces any RenderTransform the row already had.
-        var layover = new TranslateTransform(0, 6);
-        row.RenderTransform = layover;
+        var rise = new TranslateTransform(0, 6);
+        row.RenderTransform = rise;
         row.Opacity = 0;
         Motion.To(row, UIElement.OpacityProperty, 1, 220, null, delay);
-        Motion.To(layover, TranslateTransform.YProperty, 0, 340, Motion.OutStrong, delay);
+        Motion.To(rise, TranslateTransform.YProperty, 0, 340, Motion.OutStrong, delay);
     }
 
     /// <summary>

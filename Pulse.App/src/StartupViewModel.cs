@@ -326,10 +326,10 @@ public sealed class StartupViewModel : PageViewModel
     {
         // Takes the first active "startup" change set for this entry id, in the order the journal
         // returns them.
-        ChangeSet? latest = changes.FirstOrDefault(s => s.IsActive && s.Kind == "startup" && s.RefId == id);
+        ChangeSet? first = changes.FirstOrDefault(s => s.IsActive && s.Kind == "startup" && s.RefId == id);
         // No such set, or a set with no registry undo step, gives null, and the row then falls
         // back to its current switch.
-        if (latest?.Steps.OfType<RegistryUndo>().FirstOrDefault() is not { } step)
+        if (first?.Steps.OfType<RegistryUndo>().FirstOrDefault() is not { } step)
         {
             return null;
         }
