@@ -93,14 +93,13 @@ public class PillListBox : ListBox
 
         // The current pair is stored only after animate was decided, so the next pass compares
         // against this one.
-        var (item, source) = (SelectedItem, ItemsSource);
-        (_item, _source) = (item, source);
+        (_item, _source) = (SelectedItem, ItemsSource);
 
         // While a slide runs, further moves slide too instead of jumping.
         if (animate) _slidesUntil = Environment.TickCount64 + 340;
 
         // A target within half a pixel of the last one needs no update.
-        if (_placed && Close(target, _target)) return;
+        if (_placed && Near(target, _target)) return;
         _target = target;
 
         // Past the slide window, a moved target comes from the row itself shifting or resizing,
@@ -165,9 +164,9 @@ public class PillListBox : ListBox
 
             var origin = current.TransformToVisual(canvas).Transform(default);
             // Canvas.Left, Canvas.Top, Width and Height are read back as the pill currently holds
-            // them. An unset value is NaN, which fails every comparison in Close.
+            // them. An unset value is NaN, which fails every comparison in Near.
             var placed = new Rect(Canvas.GetLeft(_pill), Canvas.GetTop(_pill), _pill.Width, _pill.Height);
-            return Close(placed, new Rect(origin.X, origin.Y, current.ActualWidth, current.ActualHeight))
+            return Near(placed, new Rect(origin.X, origin.Y, current.ActualWidth, current.ActualHeight))
                 ? null : $"is at {placed}, its item at {origin}";
         }
     }
@@ -175,7 +174,7 @@ public class PillListBox : ListBox
     /// <summary>
     /// Each edge and size must be within half a pixel. Any NaN makes the result false.
     /// </summary>
-    private static bool Close(Rect a, Rect b) =>
+    private static bool Near(Rect a, Rect b) =>
         Math.Abs(a.X - b.X) < 0.5 && Math.Abs(a.Y - b.Y) < 0.5
         && Math.Abs(a.Width - b.Width) < 0.5 && Math.Abs(a.Height - b.Height) < 0.5;
 }

@@ -51,7 +51,7 @@ public sealed class Smoke
         var wanted = options.Pages.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
         // A page is chosen when its title starts with a wanted name as given or with what L.T
         // returns for it, so "dash, opt" picks titles beginning with "Dash" or "Opt".
-        var chosen = main.Pages.Where(p => wanted.Any(w => Same(p.Title, w) || Same(p.Title, L.T(w)))).ToList();
+        var chosen = main.Pages.Where(p => wanted.Any(w => TitleStartsWith(p.Title, w) || TitleStartsWith(p.Title, L.T(w)))).ToList();
         // If no name matches anything, all pages are used, so a mistyped list still runs a full
         // pass.
         return chosen.Count > 0 ? chosen : main.Pages.ToList();
@@ -62,7 +62,7 @@ public sealed class Smoke
     /// matches "Dashboard"; an empty name would match every title, which RemoveEmptyEntries keeps
     /// from happening in PagesFor.
     /// </summary>
-    internal static bool Same(string title, string name) =>
+    internal static bool TitleStartsWith(string title, string name) =>
         title.Replace(" ", "").StartsWith(name.Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
 
     public void Start()
@@ -75,12 +75,11 @@ public sealed class Smoke
 
         foreach (var page in PagesFor(_main, _options))
         {
-            var selected = page;
-            Step(() => _main.Selected = selected);
+            Step(() => _main.Selected = page);
             // The key is matched case-insensitively; a page without that tab keeps the tab it
             // already shows.
-            if (_options.Tab is { } tabKey) Step(() => selected.SelectedTab =
-                selected.Tabs.FirstOrDefault(t => t.Key.Equals(tabKey, StringComparison.OrdinalIgnoreCase)) ?? selected.SelectedTab);
+            if (_options.Tab is { } tabKey) Step(() => page.SelectedTab =
+                page.Tabs.FirstOrDefault(t => t.Key.Equals(tabKey, StringComparison.OrdinalIgnoreCase)) ?? page.SelectedTab);
             // With Frames on, five pictures are taken one tick apart before the page settles,
             // catching the switch while it is still animating.
             for (var frame = 0; _options.Frames && frame < 5; frame++)
@@ -208,8 +207,7 @@ public sealed class Smoke
         Wait(900);
         Step(() => Shoot("Demo connection", full: true));
 
-        // First throws if no page is a DiagnosisViewModel, before playback starts at all.
-        var diagnosis = (DiagnosisViewModel)_main.Pages.First(p => p is DiagnosisViewModel);
+        var diagnosis = _main.Diagnosis;
         Step(() => _main.Selected = diagnosis);
         WaitIdle(diagnosis);
 

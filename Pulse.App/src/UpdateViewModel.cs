@@ -49,7 +49,7 @@ public sealed class UpdateViewModel : ObservableObject
     /// True while a look runs; it stops a second look from starting and disables the Command.
     /// </summary>
     private bool _working;
-    private bool _available;
+    private bool _canUpdate;
     /// <summary>
     /// Set once the ready message has been shown, so later automatic looks in the same run stay
     /// quiet.
@@ -101,7 +101,7 @@ public sealed class UpdateViewModel : ObservableObject
     public RelayCommand Command { get; }
 
     /// <summary>Whether this copy of Pulse can update itself: it is an installed one.</summary>
-    public bool CanUpdate => _available;
+    public bool CanUpdate => _canUpdate;
 
     /// <summary>Whether there is a new version that has already been downloaded, so the button means what it says.</summary>
     public bool IsReady => _ready is not null;
@@ -148,7 +148,7 @@ public sealed class UpdateViewModel : ObservableObject
         {
             // Checked in order: not updatable, busy, ready, last result, then the default wording
             // for the setting. A progress of 0.42 reads "Downloading the new version, 42%."
-            if (!_available) return L.T("This copy of Pulse is not installed, so it does not update itself.");
+            if (!_canUpdate) return L.T("This copy of Pulse is not installed, so it does not update itself.");
             if (_working) return _progress > 0 ? L.F("Downloading the new version, {0:0%}.", _progress) : L.T("Looking for a new version.");
             if (IsReady)
             {
@@ -177,11 +177,11 @@ public sealed class UpdateViewModel : ObservableObject
 
         // Only an installed copy updates itself; Update now asks for the rights through the consent
         // prompt, and the quiet install on exit needs them already (see InstallOnExit).
-        _available = Installed.IsThisCopy();
-        // _available is only set here, so before Start runs it is false, and Look and
+        _canUpdate = Installed.IsThisCopy();
+        // _canUpdate is only set here, so before Start runs it is false, and Look and
         // InstallOnExit do nothing.
         Notify();
-        if (!_available)
+        if (!_canUpdate)
         {
             return;
         }
@@ -223,7 +223,7 @@ public sealed class UpdateViewModel : ObservableObject
     {
         // Also returns when a look started by the button or the Automatic switch is already
         // running.
-        if (_working || !_available) return;
+        if (_working || !_canUpdate) return;
 
         _working = true;
         _progress = 0;
@@ -337,7 +337,7 @@ public sealed class UpdateViewModel : ObservableObject
         // Nothing is installed on exit if an install was already started, Windows is ending the
         // session, this copy cannot update itself, Automatic is off, or Pulse lacks the rights the
         // quiet setup inherits.
-        if (_ready is null || _started || _ending || !_available || !InstallsOnExit) return;
+        if (_ready is null || _started || _ending || !_canUpdate || !InstallsOnExit) return;
         // If a setup is already running, the exit install is skipped.
         if (Updater.SetupIsRunning())
         {

@@ -244,8 +244,7 @@ public sealed partial class WelcomeViewModel : ObservableObject
                 case "code":
                     // digits cannot be null here, because the code step already returned when it
                     // did not normalize.
-                    var accounted = await Account.Confirm(_ticket, digits!);
-                    Finish(accounted);
+                    Finish(await Account.Confirm(_ticket, digits!));
                     break;
                 case "forgot":
                     await Account.Forgot(Email.Trim());
