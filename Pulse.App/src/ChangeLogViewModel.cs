@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -87,7 +86,7 @@ public sealed class ChangeLogViewModel : PageViewModel
             shaping.IsLiveFiltering = true;
         }
 
-        ((INotifyCollectionChanged)ItemsView).CollectionChanged += (_, _) => OnPropertyChanged(nameof(IsTabEmpty));
+        ItemsView.CollectionChanged += (_, _) => OnPropertyChanged(nameof(IsTabEmpty));
 
         // The row arrives as the command parameter. The command is disabled while the page is busy
         // and for rows whose CanRevert is false.
@@ -337,10 +336,10 @@ public sealed class ChangeLogViewModel : PageViewModel
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return "";
 
             var name = Path.GetFileName(PulsePaths.JournalFile) + ".unreadable-";
-            var set = Directory.EnumerateFiles(dir, name + "*")
-                               .OrderByDescending(f => f, StringComparer.OrdinalIgnoreCase)
-                               .FirstOrDefault();
-            return set is null ? "" : L.F($"An earlier change log could not be read, so the changes in it are not listed here and cannot be reverted from this screen. Nothing was deleted: the file is kept as {set}.");
+            var kept = Directory.EnumerateFiles(dir, name + "*")
+                                .OrderByDescending(f => f, StringComparer.OrdinalIgnoreCase)
+                                .FirstOrDefault();
+            return kept is null ? "" : L.F($"An earlier change log could not be read, so the changes in it are not listed here and cannot be reverted from this screen. Nothing was deleted: the file is kept as {kept}.");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

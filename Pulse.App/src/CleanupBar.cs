@@ -97,7 +97,7 @@ public sealed class CleanupBar : FrameworkElement
 	/// tick.
 	/// </summary>
 	private static readonly DependencyProperty PhaseProperty = Register("Phase", 1.0);
-	private static readonly DependencyProperty FocusProperty = Register(nameof(Focus), 0.0);
+	private static readonly DependencyProperty FocusProperty = Register("Focus", 0.0);
 
 	// Блок, с которым связана строка. Один и тот же элемент для убираемых
 	// и освобождённых, поэтому адресуется объект и сторона вместе.
@@ -297,7 +297,7 @@ public sealed class CleanupBar : FrameworkElement
 			if (item.IsScanned && item.Bytes > 0) sides.Add((item, false, item.Bytes));
 			if (item.FreedBytes > 0) sides.Add((item, true, item.FreedBytes));
 		}
-		_total = sides.Sum(w => w.Value);
+		_total = sides.Sum(s => s.Value);
 
 		var measured = items.Count(i => i.IsScanned);
 		_filling = measured < items.Count;
@@ -306,27 +306,27 @@ public sealed class CleanupBar : FrameworkElement
 		// 4 items and 3 scanned, they are packed into 300 and the edge sits at 300.
 		var lastEdge = items.Count == 0 ? 0 : width * measured / items.Count;
 		_edgeTo = _filling ? lastEdge : width;
-		var widths = Widths([.. sides.Select(w => (double)w.Value)], lastEdge);
+		var widths = Widths([.. sides.Select(s => (double)s.Value)], lastEdge);
 
 		var next = new List<Block>(sides.Count);
 		var x = 0.0;
 		for (var i = 0; i < sides.Count; i++)
 		{
-			var side = sides[i].Item;
+			var item = sides[i].Item;
 			var freed = sides[i].Freed;
 			// An existing block for the same item and side is reused, which is what lets it slide
 			// from its old place instead of appearing anew.
-			var block = _blocks.FirstOrDefault(b => b.Item == side && b.IsFreed == freed)
-				?? new Block(side, freed)
+			var block = _blocks.FirstOrDefault(b => b.Item == item && b.IsFreed == freed)
+				?? new Block(item, freed)
 				{
 					// Новый блок рождается пустым на своём месте, а не во весь рост.
-					FromX = x, FromW = 0, FromFill = side.IsSelected ? 1 : 0,
+					FromX = x, FromW = 0, FromFill = item.IsSelected ? 1 : 0,
 				};
 			block.Leaving = false;
 
 			block.ToX = x;
 			block.ToW = widths[i];
-			block.ToFill = side.IsSelected ? 1 : 0;
+			block.ToFill = item.IsSelected ? 1 : 0;
 
 			next.Add(block);
 			// Blocks are packed left to right with Gap between them. Widths has already subtracted
@@ -421,10 +421,10 @@ public sealed class CleanupBar : FrameworkElement
 	{
 		// Only one item is hot at a time through Hot, so the first hot item is the one pointed at.
 		// When none is, _pointed keeps its last value so the caption can fade out.
-		var point = Items.FirstOrDefault(i => i.IsHot);
-		if (point is not null)
+		var hot = Items.FirstOrDefault(i => i.IsHot);
+		if (hot is not null)
 		{
-			_pointed = point;
+			_pointed = hot;
 			Motion.To(this, FocusProperty, 1, 130);
 		}
 		else Motion.To(this, FocusProperty, 0, 200);

@@ -253,8 +253,7 @@ public sealed class CleanupViewModel : PageViewModel
         // Set only after every target is done, so during the first scan the headline stays a dash.
         HasScanned = true;
 
-        var drive = await Task.Run(MeasureDrive);
-        DriveText = drive;
+        DriveText = await Task.Run(MeasureDrive);
         UpdateTotals();
     }
 

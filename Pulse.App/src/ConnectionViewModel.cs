@@ -185,15 +185,15 @@ public sealed class ConnectionViewModel : PageViewModel
     internal void Preview()
     {
         var random = new Random(4);
-        var lan = new ConnectionLink("", true, false, 866_000_000, System.Net.IPAddress.Loopback, new WifiInfo(82, "5 GHz"));
+        var link = new ConnectionLink("", true, false, 866_000_000, System.Net.IPAddress.Loopback, new WifiInfo(82, "5 GHz"));
         _forDownload = false;
-        Show(ConnectionRun.Of(lan, Run(0), 0));
+        Show(ConnectionRun.Of(link, Run(0), 0));
 
         _forDownload = true;
         var busy = Run(110);
         Samples.Clear();
         foreach (var s in busy) Samples.Add(s);
-        Show(ConnectionRun.Of(lan, busy, 92));
+        Show(ConnectionRun.Of(link, busy, 92));
         Notify();
 
         List<PingSample> Run(double extra) => [.. Enumerable.Range(0, Pairs).Select(i => new PingSample(i, 1 + random.Next(0, 3), (i == 47 || i == 48) && extra > 0 ? null : 18 + random.Next(0, 4) + (extra > 0 ? extra * (0.5 + 0.5 * Math.Sin(i / 7.0)) + random.Next(0, 18) : 0)))];

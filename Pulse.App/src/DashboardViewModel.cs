@@ -52,7 +52,7 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
     /// Guards LookBack, so a call made while a search is still running starts no second one at
     /// once; _lookAgain makes it run once more when that search ends.
     /// </summary>
-    private bool _isComparing, _lookAgain;
+    private bool _isLookingBack, _lookAgain;
     /// <summary>
     /// Makes the what-is-new card appear at most once per run, however often the page is shown.
     /// </summary>
@@ -653,13 +653,13 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
     /// </summary>
     private async void LookBack()
     {
-        if (_isComparing)
+        if (_isLookingBack)
         {
             _lookAgain = true;
             return;
         }
 
-        _isComparing = true;
+        _isLookingBack = true;
         try
         {
             // The license and the left-alone list are read on the UI thread. The list is copied,
@@ -675,7 +675,7 @@ public sealed class DashboardViewModel : PageViewModel, IDisposable
         }
         finally
         {
-            _isComparing = false;
+            _isLookingBack = false;
         }
 
         // A call made meanwhile may follow a change or a new left-alone list this search missed.

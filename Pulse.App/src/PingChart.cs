@@ -50,7 +50,7 @@ public sealed class PingChart : FrameworkElement
     public static readonly DependencyProperty TextProperty = Register<Brush>(nameof(Text), Brushes.Gray);
 
     /// Owned by ourselves rather than TextElement.FontFamily in XAML: that
-    /// attached property is inherited, and under a LiquidWindow the theme's
+    /// attached property is inherited, and under a Window the theme's
     /// MessageFontFamily reaches this control via Window.FontFamily without
     /// OnRender ever hearing about it.
     public static readonly DependencyProperty FontFamilyProperty =
@@ -96,7 +96,7 @@ public sealed class PingChart : FrameworkElement
         if (on) obs.CollectionChanged += OnCollectionChanged;
     }
 
-    private void OnCollectionChanged(object? _, System.Collections.Specialized.NotifyCollectionChangedEventArgs _2) => InvalidateVisual();
+    private void OnCollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => InvalidateVisual();
 
     protected override void OnRender(DrawingContext dc)
     {
@@ -153,8 +153,8 @@ public sealed class PingChart : FrameworkElement
                 {
                     // A missing reading ends the current figure, so a lost reply leaves a gap
                     // instead of joining its neighbours.
-                    if (ms is not { } rel) { open = false; continue; }
-                    var point = new Point(x(index), y(rel));
+                    if (ms is not { } reading) { open = false; continue; }
+                    var point = new Point(x(index), y(reading));
                     if (open) ctx.LineTo(point, isStroked: true, isSmoothJoin: true);
                     else ctx.BeginFigure(point, isFilled: false, isClosed: false);
                     open = true;
@@ -171,10 +171,10 @@ public sealed class PingChart : FrameworkElement
             dc.DrawGeometry(null, pen, geometry);
         }
 
-        Trace(points.Select(s => (s.Index, (double?)s.RouterMs)), Router, 1.5);
+        Trace(points.Select(s => (s.Index, s.RouterMs)), Router, 1.5);
         // The internet trace is drawn second and thicker, so it lies on top where the two traces
         // overlap.
-        Trace(points.Select(s => (s.Index, (double?)s.InternetMs)), Internet, 2.0);
+        Trace(points.Select(s => (s.Index, s.InternetMs)), Internet, 2.0);
 
         // A lost reply is a sample with no internet reading. Its notch is 2 px wide and centred on
         // that sample's x.
