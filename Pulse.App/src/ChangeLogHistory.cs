@@ -118,8 +118,8 @@ public sealed class ChangeLogHistory : FrameworkElement
         var half = full / 2;
         // The height of one label line, rounded up: a FontSize of 11.5 gives 15. In a 60 px tall
         // control with a pen of 2, the axis lands at floor(60 − 15 − 5 − 1) = 39.
-        var glyphs = Math.Ceiling(FontSize * 1.25);
-        var floor = Math.Floor(height - glyphs - LabelGap - half);
+        var lineHeight = Math.Ceiling(FontSize * 1.25);
+        var floor = Math.Floor(height - lineHeight - LabelGap - half);
         var top = half + 1;
 
         // The level after each change, never below zero.
@@ -180,8 +180,7 @@ public sealed class ChangeLogHistory : FrameworkElement
                     g.LineTo(new Point(width, Y(0)), false, false);
                 }
                 belt.Freeze();
-                var color1 = Color.FromArgb((byte)(255 * Math.Clamp(Spill, 0, 1)), color.R, color.G, color.B);
-                var gradient = new LinearGradientBrush(color1,
+                var gradient = new LinearGradientBrush(Color.FromArgb((byte)(255 * Math.Clamp(Spill, 0, 1)), color.R, color.G, color.B),
                     Color.FromArgb(0, color.R, color.G, color.B), 90)
                 {
                     MappingMode = BrushMappingMode.Absolute,
@@ -222,30 +221,30 @@ public sealed class ChangeLogHistory : FrameworkElement
 
         // Snapped to device pixels along the axis. Flat runs on the axis take the rest pen, above it the high
         // pen, trimmed by half the pen at the joins; each step is a vertical with a guideline of its own.
-        var read = new GuidelineSet(null, new[] { Y(0) - half, Y(0) + half });
-        read.Freeze();
-        dc.PushGuidelineSet(read);
+        var axisSnap = new GuidelineSet(null, new[] { Y(0) - half, Y(0) + half });
+        axisSnap.Freeze();
+        dc.PushGuidelineSet(axisSnap);
         var rest = Flat(Rest, full);
-        var cut = Flat(High, full);
+        var high = Flat(High, full);
         var axis = Y(0);
         for (var i = 1; i < curve.Count; i++)
         {
             var (a, b) = (curve[i - 1], curve[i]);
             if (Math.Abs(a.Y - b.Y) < 0.5)
             {
-                var flat = Math.Abs(a.Y - axis) < 0.5;
+                var onAxis = Math.Abs(a.Y - axis) < 0.5;
                 // Runs above the axis are lengthened by half a pen at each inner end, so they
                 // reach the far side of the vertical and fill its corner. Axis runs are shortened
                 // instead, so they only meet the vertical's edge. The first and last runs keep
                 // their ends at 0 and at the width.
                 var from = i == 1 ? a.X : a.X - half;
                 var to = i == curve.Count - 1 ? b.X : b.X + half;
-                if (flat)
+                if (onAxis)
                 {                   // the axis is trimmed the other way, or it would dash
                     from = i == 1 ? a.X : a.X + half;
                     to = i == curve.Count - 1 ? b.X : b.X - half;
                 }
-                if (to > from) dc.DrawLine(flat ? rest : cut, new Point(from, a.Y), new Point(to, a.Y));
+                if (to > from) dc.DrawLine(onAxis ? rest : high, new Point(from, a.Y), new Point(to, a.Y));
             }
             else
             {                   // a step
@@ -255,7 +254,7 @@ public sealed class ChangeLogHistory : FrameworkElement
                 var rung = new GuidelineSet(new[] { a.X - half, a.X + half }, null);
                 rung.Freeze();
                 dc.PushGuidelineSet(rung);
-                dc.DrawLine(cut, new Point(a.X, y1 - half), new Point(a.X, y2 + half));
+                dc.DrawLine(high, new Point(a.X, y1 - half), new Point(a.X, y2 + half));
                 dc.Pop();
             }
         }

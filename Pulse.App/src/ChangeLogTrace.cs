@@ -164,9 +164,9 @@ public sealed class ChangeLogTrace : FrameworkElement
         {
             // The ghost has its own snap set, because its 1 px pen has edges half a pixel from
             // centre, not half the main pen.
-            var snap2 = new GuidelineSet(new[] { rest - 0.5, rest + 0.5 },
-                                         new[] { top - 0.5, top + 0.5, bottom - 0.5, bottom + 0.5 });
-            snap2.Freeze();
+            var ghostSnap = new GuidelineSet(new[] { rest - 0.5, rest + 0.5 },
+                                             new[] { top - 0.5, top + 0.5, bottom - 0.5, bottom + 0.5 });
+            ghostSnap.Freeze();
             var fog = new StreamGeometry();
             using (var g = fog.Open())
             {
@@ -179,7 +179,7 @@ public sealed class ChangeLogTrace : FrameworkElement
                 ], true, false);
             }
             fog.Freeze();
-            dc.PushGuidelineSet(snap2);
+            dc.PushGuidelineSet(ghostSnap);
             dc.PushOpacity(1 - level);
             dc.DrawGeometry(null, Flat(ghost, 1), fog);
             dc.Pop();
@@ -222,8 +222,8 @@ public sealed class ChangeLogTrace : FrameworkElement
             }
 
             // The bracket, last so it is on top of the fade.
-            var level_line = new StreamGeometry();
-            using (var g = level_line.Open())
+            var bracket = new StreamGeometry();
+            using (var g = bracket.Open())
             {
                 // Starting at root − half lets the rules cover the full width of the line, so the
                 // bracket meets its left edge.
@@ -233,8 +233,8 @@ public sealed class ChangeLogTrace : FrameworkElement
                     new Point(held, top), new Point(held, bottom), new Point(root - half, bottom),
                 ], true, false);
             }
-            level_line.Freeze();
-            dc.DrawGeometry(null, Flat(High!, pen), level_line);
+            bracket.Freeze();
+            dc.DrawGeometry(null, Flat(High!, pen), bracket);
             dc.Pop();
         }
 

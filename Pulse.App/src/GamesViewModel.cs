@@ -158,7 +158,7 @@ public sealed class GamesViewModel : PageViewModel
         var todo = Waiting();
         if (todo.Count == 0) return;
 
-        var games = todo.Select(t => t.Item1).Distinct().ToList();
+        var games = todo.Select(t => t.Item).Distinct().ToList();
         var names = todo.Select(t => t.Id).Distinct().OrderBy(i => i)
                         .Select(i => Columns[(int)i].Title).Select(t => L.F("“{0}”", t)).ToList();
         // In Russian the earlier names are joined by commas and only the last two by "and".
@@ -192,7 +192,7 @@ public sealed class GamesViewModel : PageViewModel
         var failed = done.Where(r => !r.Result.Success).ToList();
         if (failed.Count > 0)
             Dialogs.Error(failed.Count == 1 ? L.T("1 change failed") : L.F("{0} changes failed", failed.Count),
-                string.Join("\n", failed.Select(f => "• " + f.Item1.Name + ": " + f.Result.Message)));
+                string.Join("\n", failed.Select(f => "• " + f.Item.Name + ": " + f.Result.Message)));
         else
             Dialogs.Info(games.Count == 1 ? L.T("1 game set up") : L.F("{0} games set up", games.Count),
                 L.T("A running game picks it up the next time it starts."));

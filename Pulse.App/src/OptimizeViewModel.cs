@@ -204,7 +204,7 @@ public sealed class OptimizeViewModel : PageViewModel
     /// </summary>
     private string[] _words = [];
     private int _pendingCount;
-    private string _pending = L.T("Nothing to apply");
+    private string _pendingText = L.T("Nothing to apply");
     private PresetItem? _currentPreset;
 
     public ObservableCollection<PresetItem> Presets { get; } = [];
@@ -262,8 +262,8 @@ public sealed class OptimizeViewModel : PageViewModel
 
     public string PendingText
     {
-        get => _pending;
-        private set => Set(ref _pending, value);
+        get => _pendingText;
+        private set => Set(ref _pendingText, value);
     }
 
     public int PendingCount
@@ -350,7 +350,7 @@ public sealed class OptimizeViewModel : PageViewModel
 
         // Raises the properties that depend on the tab, the search or an empty view once the
         // filter has been re-run.
-        foreach (string p in (ReadOnlySpan<string>)["ShowPresets", nameof(IsChangedEmpty),
+        foreach (string p in (ReadOnlySpan<string>)[nameof(ShowPresets), nameof(IsChangedEmpty),
             nameof(IsSearchEmpty), nameof(SearchEmptyText)])
             OnPropertyChanged(p);
     }
@@ -395,7 +395,7 @@ public sealed class OptimizeViewModel : PageViewModel
         catch (Exception ex)
         {
             Log.Warn("The details of " + tweak.Id + " could not be read.", ex);
-            return (IReadOnlyList<TweakDetail>)[];
+            return [];
         }
     });
 
@@ -530,8 +530,8 @@ public sealed class OptimizeViewModel : PageViewModel
     private static bool Stays(TweakItemViewModel t) => t.State is TweakState.Active or TweakState.Partial || (t.IsLocked && t.IsOn);
 
     /// <summary>Whether a preset wants this tweak switched on.</summary>
-    private static bool IsWanted(TweakItemViewModel t, HashSet<string> preset) =>
-        !t.IsHarmful && (preset.Contains(t.Tweak.Id) || Stays(t));
+    private static bool IsWanted(TweakItemViewModel t, HashSet<string> ids) =>
+        !t.IsHarmful && (ids.Contains(t.Tweak.Id) || Stays(t));
 
     private void Discard()
     {
@@ -629,7 +629,7 @@ public sealed class OptimizeViewModel : PageViewModel
             List<OperationResult> failures = [.. all.Where(r => !r.Success)];
             // Skipped results are successes that did nothing, so they are left out of the
             // "Applied" count.
-            int applied_ = all.Count(r => r.Success && !r.Skipped);
+            int appliedCount = all.Count(r => r.Success && !r.Skipped);
             if (failures.Count > 0)
             {
                 Dialogs.Error(
@@ -643,7 +643,7 @@ public sealed class OptimizeViewModel : PageViewModel
                     all.Any(r => r.TakesEffect == TakesEffect.AfterRestart) ? L.T("Some take effect after a restart.")
                     : all.Any(r => r.TakesEffect == TakesEffect.AfterSignOut) ? L.T("Some take effect after you sign out.")
                     : "";
-                Dialogs.Info(applied_ == 1 ? L.T("Applied 1 change") : L.F($"Applied {applied_} changes"), followUp);
+                Dialogs.Info(appliedCount == 1 ? L.T("Applied 1 change") : L.F($"Applied {appliedCount} changes"), followUp);
             }
 
             // Both pages are marked stale so that they reload before they are next shown.
