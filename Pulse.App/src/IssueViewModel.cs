@@ -138,7 +138,7 @@ public sealed class IssueViewModel : ObservableObject
     /// <summary>The group's icon: Repair, Problems and Notes.</summary>
     public string GroupIconKey => GroupOrderOf(Issue) switch
     {
-        0 => "Diagnosis.Icon.ShieldAlert",
+        0 => "Icon.ShieldAlert",
         1 => "Icon.Warning",
         _ => "Icon.Info",
     };
